@@ -1,0 +1,50 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+
+using AlroDor.Core.Models;
+
+namespace AlroDor.Core.Services;
+
+/// <summary>
+/// Builds one snapshot for an address from WSD metadata and IPP capabilities.
+/// </summary>
+public sealed class DeviceDiscoveryClient : IDeviceDiscoveryClient
+{
+    private readonly WsdDiscoveryService _wsdDiscovery;
+    private readonly IppPrinterService _ippPrinter;
+
+    public DeviceDiscoveryClient()
+        : this(new WsdDiscoveryService(), new IppPrinterService())
+    {
+    }
+
+    internal DeviceDiscoveryClient(WsdDiscoveryService wsdDiscovery, IppPrinterService ippPrinter)
+    {
+        _wsdDiscovery = wsdDiscovery;
+        _ippPrinter = ippPrinter;
+    }
+
+    public async Task<PrinterDiscoverySnapshot> QueryAsync(string networkAddress, CancellationToken cancellationToken = default)
+    {
+        // The WSD query finishes before IPP starts, so the call takes as long as both together.
+        var wsd = await _wsdDiscovery.GetMetadataAsync(networkAddress, false, null, null, cancellationToken, false).ConfigureAwait(false);
+        var ipp = await _ippPrinter.GetPrinterCapabilitiesAsync(networkAddress, cancellationToken).ConfigureAwait(false);
+
+        // IsPrinter holds if either protocol answered. Capability flags stay null without an IPP
+        // answer, so unknown differs from unsupported. Only Inkjet and Laser get a type string.
+        return new PrinterDiscoverySnapshot(
+            NetworkAddress: networkAddress,
+            Manufacturer: wsd.Manufacturer,
+            Model: wsd.Model,
+            SerialNumber: null,
+            IsPrinter: wsd.IsAvailable || ipp.IsAvailable,
+            WsdAvailable: wsd.IsAvailable || ipp.IsAvailable,
+            IppAvailable: true,
+            IppSupportsColor: ipp.IsAvailable ? ipp.SupportsColor : null,
+            IppSupportsDuplex: ipp.IsAvailable ? ipp.SupportsDuplex : null,
+            IppSupportsManualFeed: ipp.IsAvailable ? ipp.SupportsManualFeed : null,
+            IppSupportsA3: ipp.IsAvailable ? ipp.SupportsA3 : null,
+            IppPrinterType: ipp.PrinterMethod == PrinterMethod.Inkjet ? "Inkjet" : ipp.PrinterMethod == PrinterMethod.Laser ? "Laser" : null);
+    }
+}
