@@ -961,8 +961,8 @@ namespace AlroDor.Core.Services
             {
                 var raw = octetString.GetRaw();
 
-                // 6바이트 = MAC 주소 (XX:XX:XX:XX:XX:XX 형식)
-                if (raw.Length == 6)
+                // 6바이트 바이너리 = MAC 주소 (XX:XX:XX:XX:XX:XX 형식); 6자 텍스트는 그대로 둔다
+                if (raw.Length == 6 && raw.Any(b => b < 0x20 || b > 0x7E))
                 {
                     return FormatMacAddress(raw);
                 }

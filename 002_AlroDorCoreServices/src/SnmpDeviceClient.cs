@@ -227,7 +227,7 @@ namespace AlroDor.Core.Services
                 foreach (var item in walked)
                 {
                     // Later subtrees overwrite earlier entries with the same OID.
-                    values[item.Oid] = item.Value;
+                    values[item.OID] = item.Value;
                 }
             }
 

@@ -75,9 +75,8 @@ namespace AlroDor.Core.Services
         {
             try
             {
-                // 시스템 설명 OID로 연결 테스트
-                await ReadIntValueAsync(ipAddress, "1.3.6.1.2.1.1.1.0", community, 1000);
-                return true;
+                // sysServices (an INTEGER of the system group) reads back only when the device answers
+                return await ReadIntValueAsync(ipAddress, "1.3.6.1.2.1.1.7.0", community, 1000) != null;
             }
             catch
             {

@@ -14,7 +14,7 @@ public class DriverSearchServiceTests : IClassFixture<ServerStandInFixture>
     {
         var service = new DriverSearchService(_server.CreateClient());
 
-        var result = await service.SearchDriverAsync("HP", "Color LaserJet Pro MFP M479fdw");
+        var result = await service.SearchDriverAsync("HP", "Color LaserJet Managed MFP E87640");
 
         Assert.NotNull(result);
         var found = result.Value;
@@ -28,7 +28,7 @@ public class DriverSearchServiceTests : IClassFixture<ServerStandInFixture>
         Assert.Equal(DriverRole.Fax, found.FaxDriver!.Value.DriverRole);
         Assert.True(found.FaxDriver.Value.Capabilities!.SupportsFax);
         Assert.Equal(2, found.DriverInstallProfiles.Count);
-        Assert.Equal("hp_clj_m479_pcl6.zip", found.DriverInstallProfiles[0].Driver!.FileName);
+        Assert.Equal("hp_clj_e87640_pcl6.zip", found.DriverInstallProfiles[0].Driver!.FileName);
         Assert.Null(found.DriverInstallProfiles[1].Driver);
         Assert.False(found.DriverInstallProfiles[1].IsSupported);
     }
@@ -38,7 +38,7 @@ public class DriverSearchServiceTests : IClassFixture<ServerStandInFixture>
     {
         var service = new DriverSearchService(_server.CreateClient());
 
-        var result = await service.SearchDriverAsync("Epson", "L3150");
+        var result = await service.SearchDriverAsync("Epson", "WF-M5299");
 
         Assert.Equal(202, result!.Value.CompatibilityDriver!.Value.DriverId);
         Assert.Equal(201, result.Value.StandardDriver!.Value.DriverId);
@@ -58,7 +58,7 @@ public class DriverSearchServiceTests : IClassFixture<ServerStandInFixture>
     {
         var badRequest = await new DriverSearchService(_server.CreateClient()).SearchDriverAsync("", "");
         var closed = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:1/") };
-        var unreachable = await new DriverSearchService(closed).SearchDriverAsync("HP", "M479");
+        var unreachable = await new DriverSearchService(closed).SearchDriverAsync("HP", "E87640");
 
         Assert.True(badRequest!.Value.DriverLookupFailed);
         Assert.True(unreachable!.Value.DriverLookupFailed);
@@ -72,6 +72,6 @@ public class DriverSearchServiceTests : IClassFixture<ServerStandInFixture>
         using var cts = new CancellationTokenSource();
         cts.Cancel();
 
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => service.SearchDriverAsync("HP", "M479", cts.Token));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => service.SearchDriverAsync("HP", "E87640", cts.Token));
     }
 }
