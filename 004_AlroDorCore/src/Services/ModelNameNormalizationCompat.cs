@@ -12,7 +12,7 @@ namespace AlroDor.Core.Services
         /// <summary>
         /// IEEE 1284 based IDs end in a four-digit hex checksum after the manufacturer and model.
         /// </summary>
-        private static readonly string[] ChecksumBuses = { "USBPRINT", "LPTENUM", "DOT4PRT", "DOT4" };
+        private static readonly string[] ChecksumBuses = { "USBPRINT", "LPTENUM", "DOT4PRT", "DOT4", "WSDPRINT" };
 
         /// <summary>
         /// Model name from a printer hardware ID, or an empty string when the ID names no model
