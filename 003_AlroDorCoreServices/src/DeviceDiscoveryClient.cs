@@ -3,6 +3,8 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using AlroDor.Core.Models;
+using SYDATRA.Services;
+using PrinterMethod = SYDATRA.ViewModels.PrinterMethodType;
 
 namespace AlroDor.Core.Services;
 
@@ -31,20 +33,21 @@ public sealed class DeviceDiscoveryClient : IDeviceDiscoveryClient
         var wsd = await _wsdDiscovery.GetMetadataAsync(networkAddress, false, null, null, cancellationToken, false).ConfigureAwait(false);
         var ipp = await _ippPrinter.GetPrinterCapabilitiesAsync(networkAddress, cancellationToken).ConfigureAwait(false);
 
-        // IsPrinter holds if either protocol answered. Capability flags stay null without an IPP
-        // answer, so unknown differs from unsupported. Only Inkjet and Laser get a type string.
+        // The device is reachable and the query successful if either protocol answered.
+        // Capability flags stay null without an IPP answer, so unknown differs from unsupported.
+        // Only Inkjet and Laser get a type string.
         return new PrinterDiscoverySnapshot(
-            NetworkAddress: networkAddress,
-            Manufacturer: wsd.Manufacturer,
-            Model: wsd.Model,
-            SerialNumber: null,
-            IsPrinter: wsd.IsAvailable || ipp.IsAvailable,
-            WsdAvailable: wsd.IsAvailable || ipp.IsAvailable,
-            IppAvailable: true,
-            IppSupportsColor: ipp.IsAvailable ? ipp.SupportsColor : null,
-            IppSupportsDuplex: ipp.IsAvailable ? ipp.SupportsDuplex : null,
-            IppSupportsManualFeed: ipp.IsAvailable ? ipp.SupportsManualFeed : null,
-            IppSupportsA3: ipp.IsAvailable ? ipp.SupportsA3 : null,
-            IppPrinterType: ipp.PrinterMethod == PrinterMethod.Inkjet ? "Inkjet" : ipp.PrinterMethod == PrinterMethod.Laser ? "Laser" : null);
+            networkAddress,
+            wsd.Manufacturer,
+            wsd.Model,
+            null,
+            wsd.IsAvailable || ipp.IsAvailable,
+            wsd.IsAvailable || ipp.IsAvailable,
+            true,
+            ipp.IsAvailable ? ipp.SupportsColor : null,
+            ipp.IsAvailable ? ipp.SupportsDuplex : null,
+            ipp.IsAvailable ? ipp.SupportsManualFeed : null,
+            ipp.IsAvailable ? ipp.SupportsA3 : null,
+            ipp.PrinterMethod == PrinterMethod.Inkjet ? "Inkjet" : ipp.PrinterMethod == PrinterMethod.Laser ? "Laser" : null);
     }
 }

@@ -21,7 +21,9 @@ public sealed class Device
     /// <summary>
     /// Reads the file: {"devices":[{"name","address","community","snmp":{"oid":{"Type":value}}}]}
     /// with Type one of OctetString, Integer, Counter32, Gauge32, TimeTicks, Counter64,
-    /// ObjectIdentifier, IpAddress.
+    /// ObjectIdentifier, IpAddress; optionally "ipp" (IPP attributes), "wsd" (uuid, manufacturer,
+    /// model, serial, and "scanner": {"hardwareId"} for a device that scans) and "escl"
+    /// (makeAndModel, serial) for a device that answers eSCL.
     /// </summary>
     public static List<Device> Load(string path)
     {

@@ -11,7 +11,13 @@ public sealed class DeviceHost : IDisposable
         try
         {
             foreach (var device in devices)
+            {
                 _services.Add(new SnmpAgent(device));
+                if (device.Json["ipp"] != null || device.Json["wsd"] != null)
+                    _services.Add(new DeviceHttpServer(device));
+                if ((string?)device.Json["wsd"]?["uuid"] is { } uuid)
+                    _services.Add(new WsDiscoveryResponder(device, uuid));
+            }
         }
         catch
         {

@@ -1,5 +1,6 @@
 // Printer device stand-in: answers, on each printer's own loopback address (127.0.0.x), what a
-// network printer answers (SNMP on UDP 161), from a JSON file describing the printers. Not a
+// network printer answers (SNMP on UDP 161, IPP on TCP 631, WS-Discovery on UDP 3702, WSD
+// metadata and eSCL over HTTP on TCP 80), from a JSON file describing the printers. Not a
 // real device. Ports below 1024 need root.
 // Usage: dotnet run --project stubs/DeviceStandIn -- [devices.json]
 using DeviceStandIn;

@@ -52,10 +52,11 @@ namespace SYDATRA.Services
         /// <summary>
         /// Gets printer capabilities via IPP (Internet Printing Protocol)
         /// </summary>
-        public async Task<IppPrinterCapabilities> GetPrinterCapabilitiesAsync(string printerIp)
+        public async Task<IppPrinterCapabilities> GetPrinterCapabilitiesAsync(string printerIp, CancellationToken cancellationToken = default)
         {
             // Try each endpoint in turn
-            var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3)); // 3 seconds max for all attempts
+            var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            cts.CancelAfter(TimeSpan.FromSeconds(3)); // 3 seconds max for all attempts
             
             try
             {
