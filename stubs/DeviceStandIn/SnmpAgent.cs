@@ -1,51 +1,23 @@
 // Device stand-in: SNMPv1/v2c agent (GET, GETNEXT, GETBULK) for one printer on UDP 161 of its
 // loopback address, answering from the device file.
 using System.Net;
-using System.Net.Sockets;
 using SnmpWire;
 
 namespace DeviceStandIn;
 
-internal sealed class SnmpAgent : IDisposable
+internal sealed class SnmpAgent : UdpResponder
 {
     private const int NoSuchName = 2;
     private readonly Device _device;
-    private readonly UdpClient _socket;
-    private readonly Task _loop;
 
-    public SnmpAgent(Device device, int port = 161)
+    public SnmpAgent(Device device, int port = 161) : base(new IPEndPoint(device.Address, port))
     {
         _device = device;
-        _socket = new UdpClient(new IPEndPoint(device.Address, port));
-        _loop = Task.Run(LoopAsync);
-    }
-
-    private async Task LoopAsync()
-    {
-        while (true)
-        {
-            UdpReceiveResult received;
-            try
-            {
-                received = await _socket.ReceiveAsync();
-            }
-            catch (ObjectDisposedException)
-            {
-                return;
-            }
-            catch (SocketException)
-            {
-                continue;
-            }
-            var reply = Answer(received.Buffer);
-            if (reply != null)
-                await _socket.SendAsync(reply, received.RemoteEndPoint);
-        }
     }
 
     /// <summary>The encoded response, or null when the request is dropped (bad message, wrong
     /// community, GETBULK in v1), as an agent does.</summary>
-    internal byte[]? Answer(byte[] datagram)
+    internal override byte[]? Answer(byte[] datagram)
     {
         SnmpPacket request;
         try
@@ -145,11 +117,5 @@ internal sealed class SnmpAgent : IDisposable
                 return new SnmpVarBind(key, value.Tag, value.Value);
         }
         return null;
-    }
-
-    public void Dispose()
-    {
-        _socket.Dispose();
-        try { _loop.Wait(TimeSpan.FromSeconds(2)); } catch (AggregateException) { }
     }
 }

@@ -1,13 +1,12 @@
 // Device stand-in: WS-Discovery on UDP 3702 of one printer's address. A Probe gets a ProbeMatch,
 // sent back to the port it came from, with the printer's endpoint UUID and metadata address.
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Xml.Linq;
 
 namespace DeviceStandIn;
 
-internal sealed class WsDiscoveryResponder : IDisposable
+internal sealed class WsDiscoveryResponder : UdpResponder
 {
     private static readonly XNamespace Soap = "http://www.w3.org/2003/05/soap-envelope";
     private static readonly XNamespace Addressing = "http://schemas.xmlsoap.org/ws/2004/08/addressing";
@@ -15,41 +14,14 @@ internal sealed class WsDiscoveryResponder : IDisposable
 
     private readonly Device _device;
     private readonly string _uuid;
-    private readonly UdpClient _socket;
-    private readonly Task _loop;
 
-    public WsDiscoveryResponder(Device device, string uuid, int port = 3702)
+    public WsDiscoveryResponder(Device device, string uuid, int port = 3702) : base(new IPEndPoint(device.Address, port))
     {
         _device = device;
         _uuid = uuid;
-        _socket = new UdpClient(new IPEndPoint(device.Address, port));
-        _loop = Task.Run(LoopAsync);
     }
 
-    private async Task LoopAsync()
-    {
-        while (true)
-        {
-            UdpReceiveResult received;
-            try
-            {
-                received = await _socket.ReceiveAsync();
-            }
-            catch (ObjectDisposedException)
-            {
-                return;
-            }
-            catch (SocketException)
-            {
-                continue;
-            }
-            var reply = Answer(received.Buffer);
-            if (reply != null)
-                await _socket.SendAsync(reply, received.RemoteEndPoint);
-        }
-    }
-
-    private byte[]? Answer(byte[] datagram)
+    internal override byte[]? Answer(byte[] datagram)
     {
         XDocument probe;
         try
@@ -81,11 +53,5 @@ internal sealed class WsDiscoveryResponder : IDisposable
                         new XElement(Discovery + "XAddrs", $"http://{_device.Address}:80/wsd"),
                         new XElement(Discovery + "MetadataVersion", 1)))));
         return Encoding.UTF8.GetBytes(match.ToString(SaveOptions.DisableFormatting));
-    }
-
-    public void Dispose()
-    {
-        _socket.Dispose();
-        try { _loop.Wait(TimeSpan.FromSeconds(2)); } catch (AggregateException) { }
     }
 }

@@ -29,3 +29,13 @@ public sealed class DeviceStandInFixture : IDisposable
 public sealed class DevicesCollection : ICollectionFixture<DeviceStandInFixture>
 {
 }
+
+internal static class TestThreadPool
+{
+    /// <summary>
+    /// The stand-ins run in the test process and answer on pool threads while the SNMP client
+    /// blocks others; enough threads from the start keep their answers from waiting on the pool.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Grow() => ThreadPool.SetMinThreads(64, 64);
+}
