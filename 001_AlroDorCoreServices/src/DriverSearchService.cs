@@ -222,6 +222,35 @@ public class DriverSearchService : IDriverCatalogClient
         }
     }
 
+    /// <summary>
+    /// Tells the catalog server the WSD identity of a model's scanner (hardware id and device
+    /// UUID), so it can map the scanner driver. Best effort: an unreachable or failing server is
+    /// ignored; only the caller's cancellation is thrown.
+    /// </summary>
+    public virtual async Task ReportScannerWsdAsync(
+        string manufacturer,
+        string model,
+        string hardwareId,
+        string uuid,
+        string ip,
+        CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            var report = new { manufacturer, model, hardwareId, uuid, ip };
+            using var content = new StringContent(JsonSerializer.Serialize(report), System.Text.Encoding.UTF8, "application/json");
+            using var response = await _httpClient.PostAsync("/api/v2/DriverApi/scanner-wsd", content, cancellationToken);
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            throw;
+        }
+        catch (Exception)
+        {
+            // 보고 실패는 검색 흐름을 막지 않는다.
+        }
+    }
+
     private static DbDriverSearchResult CreateDriverLookupFailureResult()
     {
         return new DbDriverSearchResult

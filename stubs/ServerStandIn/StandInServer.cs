@@ -23,6 +23,9 @@ public sealed class StandInServer : IDisposable
 
     public Uri BaseAddress { get; }
 
+    /// <summary>Scanner WSD reports received (POST /api/v2/DriverApi/scanner-wsd), oldest first.</summary>
+    public List<JsonObject> ScannerReports { get; } = new();
+
     public static StandInServer Start(int port, string dataFolder) => new(port, dataFolder);
 
     private async Task LoopAsync()
@@ -55,6 +58,7 @@ public sealed class StandInServer : IDisposable
             ("GET", "/api/v2/DriverApi/search") => _catalog.Search(
                 request.QueryString["manufacturer"] ?? string.Empty,
                 request.QueryString["model"] ?? string.Empty),
+            ("POST", "/api/v2/DriverApi/scanner-wsd") => RecordScannerReport(request),
             _ => (404, new JsonObject { ["success"] = false, ["message"] = "not found" })
         };
         var bytes = Encoding.UTF8.GetBytes(body.ToJsonString());
@@ -63,6 +67,26 @@ public sealed class StandInServer : IDisposable
         context.Response.ContentLength64 = bytes.Length;
         context.Response.OutputStream.Write(bytes);
         context.Response.Close();
+    }
+
+    private (int, JsonObject) RecordScannerReport(HttpListenerRequest request)
+    {
+        using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
+        JsonNode? body;
+        try
+        {
+            body = JsonNode.Parse(reader.ReadToEnd());
+        }
+        catch (System.Text.Json.JsonException)
+        {
+            body = null;
+        }
+        if (body is not JsonObject report)
+            return (400, new JsonObject { ["success"] = false, ["message"] = "JSON object expected" });
+        lock (ScannerReports)
+            ScannerReports.Add(report);
+        Console.WriteLine($"scanner WSD report: {report.ToJsonString()}");
+        return (200, new JsonObject { ["success"] = true });
     }
 
     public void Dispose()

@@ -67,6 +67,8 @@ namespace SYDATRA.Models
     {
         Success = 0,
         NotFound = 1,
-        Error = 2
+        Error = 2,
+        Timeout = 3,
+        ValidationFailed = 4
     }
 }

@@ -6,8 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using AlroDor.Core.Models;
 using AlroDor.Core.Services;
-using AlroDor.Snmp;
-using AlroDor.Storage.Windows;
 
 namespace SYDATRA.Services;
 

@@ -34,7 +34,7 @@ namespace SYDATRA.Services
                 PrinterDeviceValidationResult validationResult = await _printerValidationService.ValidatePrinterDeviceAsync(
                     new PrinterInfo { IP = ipAddress.ToString() },
                     cancellationToken: cancellationToken,
-                    isManualAdd: false,
+                    config: null,
                     timingOptions: timingOptions);
 
                 if (!validationResult.Success || validationResult.ValidatedPrinter == null)

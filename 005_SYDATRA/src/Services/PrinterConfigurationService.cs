@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using AlroDor.Core.Models;
-using AlroDor.Storage.Windows;
 using SYDATRA.Models;
 using SYDATRA.Services.Abstractions;
 

@@ -231,9 +231,9 @@ namespace SYDATRA.Services
                         cancellationToken,
                         UseWalkSearchDuringValidation,
                         timingOptions);
-                // Found with no PrinterInfo is treated as not found. The reason shown prefers the
+                // Success with no PrinterInfo is treated as not found. The reason shown prefers the
                 // not-installable reason, then the error message, then a generic text.
-                if (searchResult.Status != ManualPrinterSearchStatus.Found || searchResult.PrinterInfo == null)
+                if (searchResult.Status != ManualPrinterSearchStatus.Success || searchResult.PrinterInfo == null)
                 {
                     var failureReason = searchResult.NotInstallableReason
                         ?? searchResult.ErrorMessage

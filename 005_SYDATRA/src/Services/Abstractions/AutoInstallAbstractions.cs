@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using AlroDor.Core.Models;
-using AlroDor.Discovery.Models;
 using SYDATRA.Models;
 
 namespace SYDATRA.Services.Abstractions

@@ -3,7 +3,6 @@ using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
 using AlroDor.Core.Models;
-using AlroDor.Discovery.Models;
 using SYDATRA.Models;
 
 namespace SYDATRA.Services.Abstractions

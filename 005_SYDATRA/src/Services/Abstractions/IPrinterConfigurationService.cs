@@ -1,5 +1,4 @@
 using AlroDor.Core.Models;
-using AlroDor.Discovery.Models;
 using SYDATRA.Models;
 
 namespace SYDATRA.Services.Abstractions
