@@ -104,10 +104,10 @@ public class PrinterEnrichmentService
 
             // 1. [Conventional] DriverSearchService를 통해 정보 조회
             var dbInfo = await SearchDriverWithCacheAsync(printer.Manufacturer, printer.Model);
-            if (dbInfo != null)
+            if (dbInfo != null && !dbInfo.Value.DriverLookupFailed)
             {
                 // When a database match exists, it decides the capabilities and IPP is not
-                // queried. IPP is used only when there is no match.
+                // queried. IPP is used when there is no match or the server could not be asked.
                 _applyPrinterConfiguration(printer, dbInfo.Value);
             }
             else

@@ -81,6 +81,14 @@ namespace SYDATRA.Services
                         b.Contains("Manual", StringComparison.OrdinalIgnoreCase));
                 }
             }
+
+            /// <summary>
+            /// 후면 트레이 지원 여부 (Rear, SheetFeeder, 후면 용지함)
+            /// </summary>
+            public bool SupportsRearTray => AvailableInputBins.Any(b =>
+                b.Contains("Rear", StringComparison.OrdinalIgnoreCase) ||
+                b.Contains("SheetFeeder", StringComparison.OrdinalIgnoreCase) ||
+                b.Contains("후면", StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
@@ -151,6 +159,10 @@ namespace SYDATRA.Services
                             else if (settingLine.StartsWith("- 양면:"))
                             {
                                 currentPrinter.CurrentDuplexMode = settingLine.Split(':')[1].Trim();
+                            }
+                            else if (settingLine.StartsWith("- 용지함:"))
+                            {
+                                currentPrinter.CurrentInputBin = settingLine.Split(':')[1].Trim();
                             }
                             else if (settingLine.Contains("??") || settingLine.Contains("??"))
                             {
@@ -322,7 +334,7 @@ namespace SYDATRA.Services
                 if (line.StartsWith("용지 크기"))
                 {
                     // The heading line is skipped and each following '-' line is taken as one
-                    // entry, until the first line without a dash.
+                    // entry, until the first line without a dash, which is read next.
                     i++;
                     while (i < lines.Length && lines[i].Trim().StartsWith("-"))
                     {
@@ -336,6 +348,8 @@ namespace SYDATRA.Services
                         }
                         i++;
                     }
+                    // i now points at the next heading; step back so the for loop reads it.
+                    i--;
                 }
                 // 양면 인쇄
                 else if (line.StartsWith("양면 인쇄 모드"))
@@ -350,6 +364,8 @@ namespace SYDATRA.Services
                         }
                         i++;
                     }
+                    // i now points at the next heading; step back so the for loop reads it.
+                    i--;
                 }
                 // 용지함
                 else if (line.StartsWith("용지함"))
@@ -364,6 +380,8 @@ namespace SYDATRA.Services
                         }
                         i++;
                     }
+                    // i now points at the next heading; step back so the for loop reads it.
+                    i--;
                 }
             }
         }
@@ -544,7 +562,7 @@ namespace SYDATRA.Services
             builder.AppendLine($"  흑백 지원: {printers.Count(p => p.SupportsMonochrome)}대");
             builder.AppendLine($"  양면 인쇄 지원: {printers.Count(p => p.SupportsDuplex)}대");
             builder.AppendLine($"  수동 급지 지원: {printers.Count(p => p.SupportsManualFeed)}대");
-            builder.AppendLine($"  후면 트레이 지원: {printers.Count(p => p.SupportsManualFeed)}대");
+            builder.AppendLine($"  후면 트레이 지원: {printers.Count(p => p.SupportsRearTray)}대");
             builder.AppendLine();
             
             // 프린터별 기능 감지 상태
@@ -553,7 +571,7 @@ namespace SYDATRA.Services
             {
                 builder.AppendLine($"\n  [{printer.PrinterName}]");
                 builder.AppendLine($"    컬러: {(printer.SupportsColor ? "O" : "X")} | 흑백: {(printer.SupportsMonochrome ? "O" : "X")}");
-                builder.AppendLine($"    양면: {(printer.SupportsDuplex ? "O" : "X")} | 수동급지: {(printer.SupportsManualFeed ? "O" : "X")} | 후면트레이: {(printer.SupportsManualFeed ? "O" : "X")}");
+                builder.AppendLine($"    양면: {(printer.SupportsDuplex ? "O" : "X")} | 수동급지: {(printer.SupportsManualFeed ? "O" : "X")} | 후면트레이: {(printer.SupportsRearTray ? "O" : "X")}");
                 
                 if (printer.AvailableInputBins.Any())
                 {

@@ -308,6 +308,7 @@ public class PrinterConfigurationService : IPrinterConfigurationService
             Version = info.Value.Version,
             Architecture = info.Value.Architecture,
             MatchType = info.Value.MatchType,
+            IsCompatibility = info.Value.IsCompatibility,
             CompatibleTargetModel = info.Value.CompatibleTargetModel,
             TargetInfFile = info.Value.TargetInfFile,
             TargetInfPath = info.Value.TargetInfPath,
