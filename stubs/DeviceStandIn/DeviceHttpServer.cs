@@ -6,10 +6,11 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Xml.Linq;
 using IppWireFormat;
+using StandInHttp;
 
 namespace DeviceStandIn;
 
-internal sealed class DeviceHttpServer : IDisposable
+internal sealed class DeviceHttpServer : HttpListenerHost
 {
     private static readonly XNamespace Soap = "http://www.w3.org/2003/05/soap-envelope";
     private static readonly XNamespace Addressing = "http://schemas.xmlsoap.org/ws/2004/08/addressing";
@@ -20,47 +21,22 @@ internal sealed class DeviceHttpServer : IDisposable
     private static readonly XNamespace Pwg = "http://www.pwg.org/schemas/2010/12/sm";
 
     private readonly Device _device;
-    private readonly HttpListener _listener = new();
-    private readonly Task _loop;
 
     public DeviceHttpServer(Device device, int ippPort = 631, int webPort = 80)
+        : base($"http://{device.Address}:{ippPort}/", $"http://{device.Address}:{webPort}/")
     {
         _device = device;
-        _listener.Prefixes.Add($"http://{device.Address}:{ippPort}/");
-        _listener.Prefixes.Add($"http://{device.Address}:{webPort}/");
-        _listener.Start();
         IppPort = ippPort;
-        _loop = Task.Run(LoopAsync);
     }
 
     private int IppPort { get; }
 
-    private async Task LoopAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try
-            {
-                context = await _listener.GetContextAsync();
-            }
-            catch (Exception) when (!_listener.IsListening)
-            {
-                return;
-            }
-            catch (HttpListenerException)
-            {
-                continue;
-            }
-            _ = Task.Run(() => Answer(context));
-        }
-    }
-
-    private void Answer(HttpListenerContext context)
+    protected override void Answer(HttpListenerContext context)
     {
         var request = context.Request;
         var path = request.Url!.AbsolutePath;
         byte[]? body = null;
+        int status = 404;
         string contentType = "application/octet-stream";
         try
         {
@@ -82,15 +58,10 @@ internal sealed class DeviceHttpServer : IDisposable
         }
         catch (Exception ex) when (ex is FormatException or System.Xml.XmlException)
         {
-            context.Response.StatusCode = 400;
+            status = 400;
         }
 
-        if (body == null && context.Response.StatusCode != 400) context.Response.StatusCode = 404;
-        body ??= [];
-        context.Response.ContentType = contentType;
-        context.Response.ContentLength64 = body.Length;
-        context.Response.OutputStream.Write(body);
-        context.Response.Close();
+        Reply(context, body != null ? 200 : status, contentType, body ?? []);
     }
 
     private static byte[] ReadBody(HttpListenerRequest request)
@@ -222,11 +193,4 @@ internal sealed class DeviceHttpServer : IDisposable
         new XElement(Pwg + "SerialNumber", (string?)escl["serial"]),
         new XElement(Escl + "Platen", new XElement(Escl + "PlatenInputCaps",
             new XElement(Escl + "MaxWidth", 3508), new XElement(Escl + "MaxHeight", 4961)))).ToString();
-
-    public void Dispose()
-    {
-        _listener.Stop();
-        _listener.Close();
-        try { _loop.Wait(TimeSpan.FromSeconds(2)); } catch (AggregateException) { }
-    }
 }

@@ -3,22 +3,18 @@
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
+using StandInHttp;
 
 namespace ServerStandIn;
 
-public sealed class StandInServer : IDisposable
+public sealed class StandInServer : HttpListenerHost
 {
-    private readonly HttpListener _listener = new();
     private readonly DriverCatalog _catalog;
-    private readonly Task _loop;
 
-    private StandInServer(int port, string dataFolder)
+    private StandInServer(int port, string dataFolder, DriverCatalog catalog) : base($"http://127.0.0.1:{port}/")
     {
-        _catalog = DriverCatalog.Load(Path.Combine(dataFolder, "catalog.json"));
+        _catalog = catalog;
         BaseAddress = new Uri($"http://127.0.0.1:{port}/");
-        _listener.Prefixes.Add(BaseAddress.ToString());
-        _listener.Start();
-        _loop = Task.Run(LoopAsync);
     }
 
     public Uri BaseAddress { get; }
@@ -26,30 +22,10 @@ public sealed class StandInServer : IDisposable
     /// <summary>Scanner WSD reports received (POST /api/v2/DriverApi/scanner-wsd), oldest first.</summary>
     public List<JsonObject> ScannerReports { get; } = new();
 
-    public static StandInServer Start(int port, string dataFolder) => new(port, dataFolder);
+    public static StandInServer Start(int port, string dataFolder) =>
+        new(port, dataFolder, DriverCatalog.Load(Path.Combine(dataFolder, "catalog.json")));
 
-    private async Task LoopAsync()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try
-            {
-                context = await _listener.GetContextAsync();
-            }
-            catch (Exception) when (!_listener.IsListening)
-            {
-                return;
-            }
-            catch (HttpListenerException)
-            {
-                return;
-            }
-            _ = Task.Run(() => Answer(context));
-        }
-    }
-
-    private void Answer(HttpListenerContext context)
+    protected override void Answer(HttpListenerContext context)
     {
         var request = context.Request;
         var path = request.Url!.AbsolutePath.TrimEnd('/');
@@ -61,12 +37,7 @@ public sealed class StandInServer : IDisposable
             ("POST", "/api/v2/DriverApi/scanner-wsd") => RecordScannerReport(request),
             _ => (404, new JsonObject { ["success"] = false, ["message"] = "not found" })
         };
-        var bytes = Encoding.UTF8.GetBytes(body.ToJsonString());
-        context.Response.StatusCode = status;
-        context.Response.ContentType = "application/json; charset=utf-8";
-        context.Response.ContentLength64 = bytes.Length;
-        context.Response.OutputStream.Write(bytes);
-        context.Response.Close();
+        Reply(context, status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(body.ToJsonString()));
     }
 
     private (int, JsonObject) RecordScannerReport(HttpListenerRequest request)
@@ -87,12 +58,5 @@ public sealed class StandInServer : IDisposable
             ScannerReports.Add(report);
         Console.WriteLine($"scanner WSD report: {report.ToJsonString()}");
         return (200, new JsonObject { ["success"] = true });
-    }
-
-    public void Dispose()
-    {
-        _listener.Stop();
-        _listener.Close();
-        try { _loop.Wait(TimeSpan.FromSeconds(2)); } catch (AggregateException) { }
     }
 }
