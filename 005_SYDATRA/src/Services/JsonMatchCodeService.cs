@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 using SYDATRA.Models;
 
@@ -262,11 +260,8 @@ namespace SYDATRA.Services
 
         private static string ComputeSha256(string input)
         {
-            using SHA256 sha256 = SHA256.Create();
-            byte[] bytes = Encoding.UTF8.GetBytes(input ?? string.Empty);
-            byte[] hash = sha256.ComputeHash(bytes);
             // Gives 64 upper-case hex characters, with no separators.
-            return BitConverter.ToString(hash).Replace("-", string.Empty);
+            return PayloadIntegrityService.ComputeSha256(input);
         }
 
     }
