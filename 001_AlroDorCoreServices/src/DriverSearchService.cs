@@ -165,6 +165,8 @@ public class DriverSearchService : IDriverCatalogClient
                 }
             }
 
+            result.Capabilities = (result.StandardDriver ?? result.CompatibilityDriver)?.Capabilities;
+
             if (apiResponse.FaxDriver != null)
             {
                 // 팩스 드라이버 DTO을 DbDriverInfo로 변환

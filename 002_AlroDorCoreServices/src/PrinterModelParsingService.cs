@@ -13,7 +13,7 @@ namespace AlroDor.Core.Services
         /// Spellings seen in device text -> canonical manufacturer name. Longer spellings come
         /// before their prefixes ("Fuji Xerox" before "Xerox").
         /// </summary>
-        private static readonly (string Alias, string Manufacturer)[] Aliases =
+        internal static readonly (string Alias, string Manufacturer)[] Aliases =
         {
             ("Hewlett-Packard", "HP"), ("Hewlett Packard", "HP"), ("HP", "HP"),
             ("Epson", "Epson"), ("Seiko Epson", "Epson"),

@@ -90,6 +90,7 @@ public class NativeInfParserTests
     [InlineData(@"USBPRINT\HPHP_LaserJet_Pro_M404-M405A3C8", "HP LaserJet Pro M404-M405")]
     [InlineData(@"USBPRINT\Hewlett-PackardHP_La9A2C", "HP La")]
     [InlineData(@"LPTENUM\EPSONEPSON_ET-28101F2B", "EPSON ET-2810")]
+    [InlineData(@"USBPRINT\CanoniR-ADV_C35307A1F", "Canon iR-ADV C3530")] // maker not repeated: kept, parted from the model
     [InlineData(@"PCI\VEN_8086&DEV_1234", "")]
     [InlineData("no-bus-prefix", "")]
     public void HardwareIdToModel(string hardwareId, string expected)

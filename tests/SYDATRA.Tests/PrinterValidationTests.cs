@@ -195,10 +195,12 @@ public class PrinterValidationTests : IClassFixture<ServerStandInFixture>
     {
         var hp = new PrinterInfo(Hp) { Manufacturer = "HP", Model = "E87640" };
         var done = new PrinterInfo(Epson) { IppQueried = true };
+        var described = new PrinterInfo(Silent) { Manufacturer = "Epson", Model = "WF-M5299" };
 
-        await Validation().QueryIppCapabilitiesAsync([hp, done]);
+        await Validation().QueryIppCapabilitiesAsync([hp, done, described]);
 
         Assert.True(hp.IppQueried && hp.SupportsColor && hp.SupportsDuplex && hp.SupportsManualFeed);
         Assert.False(done.SupportsDuplex);
+        Assert.True(described.IppQueried && described.SupportsDuplex); // the catalog's values, no IPP asked
     }
 }

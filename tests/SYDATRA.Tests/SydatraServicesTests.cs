@@ -160,6 +160,8 @@ public class SydatraServicesTests
         var epson = printers[1];
         Assert.True(epson.SupportsRearTray);
         Assert.False(epson.SupportsManualFeed || epson.SupportsColor);
+        Assert.Equal(new[] { "Portrait", "Landscape" }, hp.AvailableOrientations);
+        Assert.Empty(epson.AvailableOrientations); // a header closes the previous printer's list
 
         var report = PrintTicketFileParser.FormatResults(printers, "원본");
 

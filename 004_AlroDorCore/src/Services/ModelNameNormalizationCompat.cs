@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace AlroDor.Core.Services
@@ -41,6 +42,8 @@ namespace AlroDor.Core.Services
         /// <summary>
         /// Drops the manufacturer that 1284 IDs put in front of a model that repeats it:
         /// "HPHP_LaserJet" gives "HP_LaserJet", "Hewlett-PackardHP_LaserJet" gives "HP_LaserJet".
+        /// A known manufacturer followed by a model that does not repeat it is kept and parted
+        /// from the model: "CanoniR-ADV_C3530" gives "Canon_iR-ADV_C3530".
         /// </summary>
         public static string CleanManufacturerPrefix(string modelPart)
         {
@@ -57,6 +60,12 @@ namespace AlroDor.Core.Services
                 string prefix = modelPart.Substring(0, length);
                 if (modelPart.Substring(length).StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                     return modelPart.Substring(length);
+            }
+
+            foreach (var (alias, _) in PrinterModelParsingService.Aliases.OrderByDescending(a => a.Alias.Length))
+            {
+                if (modelPart.Length > alias.Length && modelPart.StartsWith(alias, StringComparison.OrdinalIgnoreCase))
+                    return modelPart.Substring(0, alias.Length) + "_" + modelPart.Substring(alias.Length);
             }
             return modelPart;
         }

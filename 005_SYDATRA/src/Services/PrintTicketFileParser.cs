@@ -133,6 +133,8 @@ namespace SYDATRA.Services
                         {
                             PrinterName = line.Trim('[', ']')
                         };
+                        currentSection = null;
+                        inOptionsList = false;
                         continue;
                     }
 
