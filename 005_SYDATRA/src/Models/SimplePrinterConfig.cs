@@ -118,6 +118,10 @@ namespace SYDATRA.Models
         public string? PortName { get; set; }
         public string? DriverName { get; set; }
         public string? Comment { get; set; }
+        /// <summary>The address of the queue's TCP/IP port; empty for local ports.</summary>
+        public string? HostAddress { get; set; }
+        public bool IsDefault { get; set; }
+        public bool IsShared { get; set; }
         /// <summary>Token from LegacyFaxApprovalTokenService for deleting a legacy fax queue.</summary>
         public string? LegacyApprovalToken { get; set; }
     }

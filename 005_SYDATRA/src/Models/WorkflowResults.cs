@@ -31,7 +31,17 @@ namespace SYDATRA.Models
     public class NoticeContainer { }
     public class PrinterBackupResponse { }
     public class PrinterInstallItem { }
-    public class ProcessResult { }
+    /// <summary>
+    /// Exit code and output of a process run.
+    /// </summary>
+    public class ProcessResult
+    {
+        public int ExitCode { get; set; }
+        public string StandardOutput { get; set; } = string.Empty;
+        public string StandardError { get; set; } = string.Empty;
+        public bool TimedOut { get; set; }
+        public bool Success => ExitCode == 0 && !TimedOut;
+    }
     public class ScanWorkflowContext { }
     public class ScanWorkflowResult { }
     public class ScannerWorkflowResult { }
