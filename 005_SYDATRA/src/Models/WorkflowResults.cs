@@ -3,7 +3,12 @@ namespace SYDATRA.Models
     // Requests, results and callbacks the service interfaces name. Nothing reads a member of them
     // yet; each workflow that gets written fills its own.
 
-    public class AddA3OptionWorkflowResult { }
+    public class AddA3OptionWorkflowResult
+    {
+        public AddA3OptionWorkflowStatus Status { get; set; }
+        public string Message { get; set; } = string.Empty;
+    }
+
     public class AutoInstallConfigLoadResult { }
     public class AutoInstallWorkflowResult { }
     public class BackupSaveProgress { }
@@ -14,7 +19,13 @@ namespace SYDATRA.Models
     public class DriverDownloadResult { }
     public class DriverExecutablePostProcessResult { }
     public class DriverExecutableStateRequest { }
-    public class DuplicatePrinterWorkflowResult { }
+    public class DuplicatePrinterWorkflowResult
+    {
+        public DuplicatePrinterWorkflowStatus Status { get; set; }
+        public AlroDor.Core.Models.PrinterInfo? DuplicatedPrinter { get; set; }
+        public string Message { get; set; } = string.Empty;
+    }
+
     public class ExportConfigWorkflowResult { }
     public class FullAutoInstallResult { }
     public class InstallErrorReportInfo { }
@@ -42,8 +53,28 @@ namespace SYDATRA.Models
         public bool TimedOut { get; set; }
         public bool Success => ExitCode == 0 && !TimedOut;
     }
-    public class ScanWorkflowContext { }
-    public class ScanWorkflowResult { }
+    /// <summary>
+    /// What the window gives a scan: the target text and timeout box as typed, its cancellation,
+    /// a progress callback (percent, message) and where found printers go.
+    /// </summary>
+    public class ScanWorkflowContext
+    {
+        public string? TargetText { get; set; }
+        public string? TimeoutSecondsText { get; set; }
+        public System.Threading.CancellationToken CancellationToken { get; set; }
+        public System.Action<int, string>? ProgressReporter { get; set; }
+        public System.Action<AlroDor.Core.Models.PrinterInfo>? PrinterFound { get; set; }
+    }
+
+    /// <summary>
+    /// How a scan ended: printers found, whether it was cancelled, or why it did not start.
+    /// </summary>
+    public class ScanWorkflowResult
+    {
+        public int FoundCount { get; set; }
+        public bool Cancelled { get; set; }
+        public string? ErrorMessage { get; set; }
+    }
     public class ScannerWorkflowResult { }
     public class SimpleAutoInstallConfig { }
 }

@@ -154,6 +154,19 @@ public class PrinterInfo : INotifyPropertyChanged
         Naps2Profile = InstallScanner;
     }
 
+    /// <summary>
+    /// A copy with its own paper options and no subscribers; drivers and other references are
+    /// shared.
+    /// </summary>
+    public PrinterInfo Clone()
+    {
+        var copy = (PrinterInfo)MemberwiseClone();
+        copy.PropertyChanged = null;
+        copy.A4Options = A4Options.Clone();
+        copy.A3Options = A3Options.Clone();
+        return copy;
+    }
+
     protected void OnPropertyChanged([CallerMemberName] string? propertyName = null)
     {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
@@ -181,4 +194,6 @@ public class PaperSizeOptions
     public DefaultOption ColorDefault { get; set; }
     public bool UseColorCompatibility { get; set; }
     public bool IsLongEdge { get; set; }
+
+    public PaperSizeOptions Clone() => (PaperSizeOptions)MemberwiseClone();
 }
