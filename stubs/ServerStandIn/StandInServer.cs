@@ -10,10 +10,12 @@ namespace ServerStandIn;
 public sealed class StandInServer : HttpListenerHost
 {
     private readonly DriverCatalog _catalog;
+    private readonly string _dataFolder;
 
     private StandInServer(int port, string dataFolder, DriverCatalog catalog) : base($"http://127.0.0.1:{port}/")
     {
         _catalog = catalog;
+        _dataFolder = dataFolder;
         BaseAddress = new Uri($"http://127.0.0.1:{port}/");
     }
 
@@ -22,6 +24,9 @@ public sealed class StandInServer : HttpListenerHost
     /// <summary>Scanner WSD reports received (POST /api/v2/DriverApi/scanner-wsd), oldest first.</summary>
     public List<JsonObject> ScannerReports { get; } = new();
 
+    /// <summary>Install error reports received (POST /api/v2/ErrorReport/install), oldest first.</summary>
+    public List<JsonNode> ErrorReports { get; } = new();
+
     public static StandInServer Start(int port, string dataFolder) =>
         new(port, dataFolder, DriverCatalog.Load(Path.Combine(dataFolder, "catalog.json")));
 
@@ -29,15 +34,47 @@ public sealed class StandInServer : HttpListenerHost
     {
         var request = context.Request;
         var path = request.Url!.AbsolutePath.TrimEnd('/');
+        if (request.HttpMethod == "GET" && path.StartsWith("/drivers/", StringComparison.Ordinal))
+        {
+            var package = DriverPackages.Build(_dataFolder, Uri.UnescapeDataString(path["/drivers/".Length..]));
+            if (package != null)
+            {
+                Reply(context, 200, "application/zip", package);
+                return;
+            }
+        }
+
         var (status, body) = (request.HttpMethod, path) switch
         {
             ("GET", "/api/v2/DriverApi/search") => _catalog.Search(
                 request.QueryString["manufacturer"] ?? string.Empty,
                 request.QueryString["model"] ?? string.Empty),
             ("POST", "/api/v2/DriverApi/scanner-wsd") => RecordScannerReport(request),
+            ("POST", "/api/v2/ErrorReport/install") => Record(request, ErrorReports, "install error reports"),
             _ => (404, new JsonObject { ["success"] = false, ["message"] = "not found" })
         };
         Reply(context, status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(body.ToJsonString()));
+    }
+
+    /// <summary>Keeps the JSON body of a request and prints it.</summary>
+    private static (int, JsonObject) Record(HttpListenerRequest request, List<JsonNode> into, string what)
+    {
+        using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
+        JsonNode? body;
+        try
+        {
+            body = JsonNode.Parse(reader.ReadToEnd());
+        }
+        catch (System.Text.Json.JsonException)
+        {
+            body = null;
+        }
+        if (body is null)
+            return (400, new JsonObject { ["success"] = false, ["message"] = "JSON expected" });
+        lock (into)
+            into.Add(body);
+        Console.WriteLine($"{what}: {body.ToJsonString()}");
+        return (200, new JsonObject { ["success"] = true });
     }
 
     private (int, JsonObject) RecordScannerReport(HttpListenerRequest request)

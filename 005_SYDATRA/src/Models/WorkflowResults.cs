@@ -1,7 +1,10 @@
+using System;
+using System.Collections.Generic;
+
 namespace SYDATRA.Models
 {
-    // Requests, results and callbacks the service interfaces name. Nothing reads a member of them
-    // yet; each workflow that gets written fills its own.
+    // Requests, results and callbacks the service interfaces name; each workflow fills its own,
+    // and those still empty have no reader yet.
 
     public class AddA3OptionWorkflowResult
     {
@@ -16,7 +19,20 @@ namespace SYDATRA.Models
     public class BackupSourcePreviewResult { }
     public class CreateShortcutWorkflowResult { }
     public class DirectInstallCallbacks { }
-    public class DriverDownloadResult { }
+    /// <summary>
+    /// A driver package downloaded and extracted for one printer, or why it was not.
+    /// </summary>
+    public class DriverDownloadResult
+    {
+        public bool Success { get; set; }
+        public string ExtractFolder { get; set; } = string.Empty;
+        public string? ErrorMessage { get; set; }
+    }
+
+    /// <summary>
+    /// What the driver executable pass changed; nothing runs it yet, so installs hand on an empty
+    /// one.
+    /// </summary>
     public class DriverExecutablePostProcessResult { }
     public class DriverExecutableStateRequest { }
     public class DuplicatePrinterWorkflowResult
@@ -28,20 +44,123 @@ namespace SYDATRA.Models
 
     public class ExportConfigWorkflowResult { }
     public class FullAutoInstallResult { }
-    public class InstallErrorReportInfo { }
-    public class InstallExecutionResult { }
+    /// <summary>
+    /// One failed install, as sent to the server's error reports.
+    /// </summary>
+    public class InstallErrorReportInfo
+    {
+        public string PrinterIp { get; set; } = string.Empty;
+        public string Manufacturer { get; set; } = string.Empty;
+        public string Model { get; set; } = string.Empty;
+        public string QueueName { get; set; } = string.Empty;
+        public string Message { get; set; } = string.Empty;
+    }
+
+    public class InstallExecutionResult
+    {
+        public int PrinterSuccessCount { get; set; }
+        public List<string> PrinterFailedItems { get; } = new();
+        public int FaxSuccessCount { get; set; }
+        public List<string> FaxFailedItems { get; } = new();
+        public List<InstalledPrinterQueueInfo> SuccessfulPrinterQueues { get; } = new();
+        public List<InstallErrorReportInfo> ErrorReports { get; } = new();
+    }
+
     public class InstallJournal { }
-    public class InstallPreflightResult { }
-    public class InstallPreparationResult { }
+    /// <summary>
+    /// The printers with a fax queue to install; the items carry their INF and driver name, or
+    /// the reason preflight failed.
+    /// </summary>
+    public class InstallPreflightResult
+    {
+        public List<AlroDor.Core.Models.PrinterInfo> FaxPrinters { get; } = new();
+    }
+
+    /// <summary>
+    /// The install items of each prepared printer, and the printers refused with their reasons.
+    /// </summary>
+    public class InstallPreparationResult
+    {
+        public Dictionary<AlroDor.Core.Models.PrinterInfo, List<PrinterInstallItem>> AllInstallItems { get; } = new();
+        public List<string> FailedItems { get; } = new();
+        public List<InstallErrorReportInfo> ErrorReports { get; } = new();
+    }
+
     public class InstallPromptPlan { }
-    public class InstallRequestContext { }
-    public class InstallWorkflowCallbacks { }
-    public class InstallWorkflowResult { }
+    /// <summary>
+    /// Why an install runs: BackupAfterInstall saves the PC's printers to the server once the
+    /// install succeeded.
+    /// </summary>
+    public class InstallRequestContext
+    {
+        public bool BackupAfterInstall { get; set; }
+    }
+
+    /// <summary>
+    /// What the window gives an install: progress (null percent for steps without one), the
+    /// device being installed, the configuration, IPP and result callbacks, and how it runs.
+    /// </summary>
+    public class InstallWorkflowCallbacks
+    {
+        public Action<int?, string> ProgressReporter { get; set; } = (_, _) => { };
+        public Action<AlroDor.Core.Models.PrinterInfo>? CurrentDeviceReporter { get; set; }
+        public Action<AlroDor.Core.Models.PrinterInfo, AlroDor.Core.Models.DbDriverSearchResult?, SimplePrinterConfig> ApplyPrinterConfiguration { get; set; } = (_, _, _) => { };
+        public Func<List<AlroDor.Core.Models.PrinterInfo>, System.Threading.Tasks.Task>? QueryIppCapabilitiesAsync { get; set; }
+        public Action<int, int, List<string>, int, int, List<string>, int, int, List<string>, int, int, List<string>, DriverExecutablePostProcessResult>? ShowInstallationResult { get; set; }
+        public Func<bool, System.Threading.Tasks.Task>? BackupPrintersAsync { get; set; }
+        public bool IsUnattendedMode { get; set; }
+        public bool SkipConfiguredPrinterValidation { get; set; }
+        public InstallRequestContext RequestContext { get; set; } = new();
+    }
+
+    public class InstallWorkflowResult
+    {
+        public int PrinterSuccessCount { get; set; }
+        public int ScannerSuccessCount { get; set; }
+        public List<string> FailedItems { get; } = new();
+        /// <summary>Set when the install did not run at all.</summary>
+        public string? ErrorMessage { get; set; }
+    }
+
     public class InstalledBackupCollectionProgress { }
-    public class InstalledPrinterQueueInfo { }
+    /// <summary>
+    /// A queue an install created.
+    /// </summary>
+    public class InstalledPrinterQueueInfo
+    {
+        public string QueueName { get; set; } = string.Empty;
+        public string PortName { get; set; } = string.Empty;
+        public string DriverName { get; set; } = string.Empty;
+        public string IpAddress { get; set; } = string.Empty;
+    }
+
     public class NoticeContainer { }
     public class PrinterBackupResponse { }
-    public class PrinterInstallItem { }
+    /// <summary>
+    /// One queue to install for a printer: its name, port, driver (standard or compatibility, or
+    /// the fax driver) and print configuration. Preflight fills InfPath and DriverName, or
+    /// FailureReason.
+    /// </summary>
+    public class PrinterInstallItem
+    {
+        public string PrinterName { get; set; } = string.Empty;
+        public string PortName { get; set; } = string.Empty;
+        public string IpAddress { get; set; } = string.Empty;
+        public AlroDor.Core.Models.DriverRole Role { get; set; }
+        public AlroDor.Core.Models.DriverSearchResult? Driver { get; set; }
+        public bool UseCompatibility { get; set; }
+        public bool IsColor { get; set; }
+        /// <summary>OneSided, TwoSidedLongEdge or TwoSidedShortEdge.</summary>
+        public string DuplexMode { get; set; } = "OneSided";
+        /// <summary>The input bin to print from; null keeps the driver's.</summary>
+        public string? InputTray { get; set; }
+        public string PaperSize { get; set; } = "A4";
+        public bool IsDefault { get; set; }
+        public string? InfPath { get; set; }
+        public string? DriverName { get; set; }
+        public string? FailureReason { get; set; }
+    }
+
     /// <summary>
     /// Exit code and output of a process run.
     /// </summary>
@@ -75,6 +194,13 @@ namespace SYDATRA.Models
         public bool Cancelled { get; set; }
         public string? ErrorMessage { get; set; }
     }
-    public class ScannerWorkflowResult { }
+    public class ScannerWorkflowResult
+    {
+        public int SuccessCount { get; set; }
+        public List<string> FailedItems { get; } = new();
+        /// <summary>eSCL-only scanners, set up as NAPS2 profiles rather than Windows devices.</summary>
+        public int Naps2ProfileCount { get; set; }
+    }
+
     public class SimpleAutoInstallConfig { }
 }
