@@ -56,6 +56,11 @@ public class InstallChainTests : IClassFixture<ServerStandInFixture>
         Assert.Equal(6, again.PrinterSuccessCount);
         Assert.Contains($"SYDATRA_{HpModel} 흑백 (2)", PrintSystemStandIn.Names("printers"));
         Assert.Equal(12, PrintSystemStandIn.Names("printers").Length);
+
+        var installed = new InstalledPrinterWorkflowService(chain.Windows, new PrinterRemovalService(chain.PowerShell, chain.Windows, chain.Receipts));
+        var first = (await installed.LoadInstalledPrintersAsync())[0];
+        Assert.True(await installed.DeleteInstalledPrintersAsync([first], deleteDriver: false));
+        Assert.True(chain.Receipts.TryLoadVerified(PrinterInstallService.QueueInstanceIdOf(first.PrinterName), out var receipt) && receipt.State == "Removed");
     }
 
     [Fact]

@@ -25,7 +25,7 @@ public class PrintSystemTests
     {
         var powerShell = new PowerShellService();
         var windows = new WindowsPrinterService(powerShell);
-        return new InstalledPrinterWorkflowService(windows, new PrinterRemovalService(powerShell, windows));
+        return new InstalledPrinterWorkflowService(windows, new PrinterRemovalService(powerShell, windows, new ManagedQueueReceiptStore(Path.Combine(Path.GetTempPath(), $"receipts-{Guid.NewGuid():N}"))));
     }
 
     [Fact]

@@ -13,15 +13,17 @@ namespace SYDATRA.Services
     {
         private readonly PowerShellService _powerShellService;
         private readonly WindowsPrinterService _windowsPrinterService;
+        private readonly ManagedQueueReceiptStore _receiptStore;
 
-        public PrinterRemovalService(PowerShellService powerShellService, WindowsPrinterService windowsPrinterService)
+        public PrinterRemovalService(PowerShellService powerShellService, WindowsPrinterService windowsPrinterService, ManagedQueueReceiptStore receiptStore)
         {
             _powerShellService = powerShellService;
             _windowsPrinterService = windowsPrinterService;
+            _receiptStore = receiptStore;
         }
 
         /// <summary>
-        /// Removes the queue. Its port goes too when it is a managed (SYDATRA_) port that no other
+        /// Removes the queue and marks its receipt removed, if it has one. Its port goes too when it is a managed (SYDATRA_) port that no other
         /// queue uses; with deleteDriver, the driver goes when no queue still uses it. False with
         /// the reason when the queue could not be removed; a port or driver that stays is no
         /// failure.
@@ -33,6 +35,8 @@ namespace SYDATRA.Services
             {
                 return (false, $"{target.Name} 삭제 실패: {removal.StandardError}");
             }
+
+            await _receiptStore.MarkRemovedAsync(PrinterInstallService.QueueInstanceIdOf(target.Name ?? string.Empty));
 
             var remaining = await _windowsPrinterService.GetInstalledPrintersAsync();
             if (remaining == null)
