@@ -1,3 +1,4 @@
+using AlroDor.Core.Models;
 using AlroDor.Core.Services;
 using SYDATRA.Services;
 
@@ -16,11 +17,12 @@ internal sealed class InstallChain
         Windows = new WindowsPrinterService(PowerShell);
         Catalog = new DriverSearchService(http);
         AutoInstallConfig = new AutoInstallConfigService(Configuration);
+        Validation = new PrinterValidationService(new ManualPrinterSearchService(null, null, Catalog, null, Quick, null), Catalog);
         DriverBaseUrl = new Uri(server.Server.BaseAddress, "drivers").ToString();
         Acquisition = new DriverAcquisitionService(http);
         Receipts = new ManagedQueueReceiptStore(ReceiptFolder);
         Coordinator = new PrinterInstallCoordinator(
-            new InstallPreparationService(new PrinterValidationService(null, Catalog), Catalog, Windows, AutoInstallConfig),
+            new InstallPreparationService(Validation, Catalog, Windows, AutoInstallConfig),
             new InstallExecutionService(new PrinterInstallService(PowerShell, Receipts), [new DefaultFaxVendorInstallService()]),
             new ScannerWorkflowService(Acquisition, InfSelection, PowerShell, DriverBaseUrl),
             new InstallPostProcessService(new ErrorReportService(http)),
@@ -29,7 +31,10 @@ internal sealed class InstallChain
             DriverBaseUrl);
     }
 
+    public static readonly PrinterSearchTimingOptions Quick = new() { SnmpTimeoutMilliseconds = 300, TotalTimeout = TimeSpan.FromSeconds(20) };
+
     public PowerShellService PowerShell { get; }
+    public PrinterValidationService Validation { get; }
     public WindowsPrinterService Windows { get; }
     public DriverSearchService Catalog { get; }
     public PrinterConfigurationService Configuration { get; } = new();

@@ -12,8 +12,30 @@ namespace SYDATRA.Models
         public string Message { get; set; } = string.Empty;
     }
 
-    public class AutoInstallConfigLoadResult { }
-    public class AutoInstallWorkflowResult { }
+    /// <summary>
+    /// Whether a config file was found, and then either the loaded config or why it was refused
+    /// (unreadable, or its auth record does not match this PC).
+    /// </summary>
+    public class AutoInstallConfigLoadResult
+    {
+        public bool Found { get; set; }
+        public SimpleAutoInstallConfig? Config { get; set; }
+        public bool Refused { get; set; }
+        public string? ErrorMessage { get; set; }
+        public bool Loaded => Config != null;
+    }
+
+    /// <summary>
+    /// Which step the auto-install ran, the message of a refused or failed one, and the exit code
+    /// an unattended run ends with.
+    /// </summary>
+    public class AutoInstallWorkflowResult
+    {
+        public AutoInstallWorkflowAction Action { get; set; }
+        public string? ErrorMessage { get; set; }
+        public UnattendedExitCode ExitCode { get; set; }
+    }
+
     public class BackupSaveProgress { }
     public class BackupSaveWorkflowResult { }
     public class BackupSourcePreviewResult { }
@@ -43,7 +65,25 @@ namespace SYDATRA.Models
     }
 
     public class ExportConfigWorkflowResult { }
-    public class FullAutoInstallResult { }
+    public class FullAutoInstallResult
+    {
+        public int PreparedCount { get; set; }
+        public int PrinterSuccessCount { get; set; }
+        public int ScannerSuccessCount { get; set; }
+        public List<string> Failures { get; } = new();
+        public string? ErrorMessage { get; set; }
+
+        /// <summary>
+        /// Success when nothing failed, PartialSuccess when some queues were made, otherwise the
+        /// class of the failure.
+        /// </summary>
+        public UnattendedExitCode ExitCode =>
+            ErrorMessage != null ? UnattendedExitCode.InternalError
+            : Failures.Count == 0 ? UnattendedExitCode.Success
+            : PrinterSuccessCount > 0 ? UnattendedExitCode.PartialSuccess
+            : UnattendedExitCode.NetworkOrArtifactError;
+    }
+
     /// <summary>
     /// One failed install, as sent to the server's error reports.
     /// </summary>
@@ -122,7 +162,12 @@ namespace SYDATRA.Models
         public string? ErrorMessage { get; set; }
     }
 
-    public class InstalledBackupCollectionProgress { }
+    public class InstalledBackupCollectionProgress
+    {
+        public InstalledBackupCollectionStage Stage { get; set; }
+        public string Message { get; set; } = string.Empty;
+    }
+
     /// <summary>
     /// A queue an install created.
     /// </summary>
@@ -202,5 +247,31 @@ namespace SYDATRA.Models
         public int Naps2ProfileCount { get; set; }
     }
 
-    public class SimpleAutoInstallConfig { }
+    /// <summary>
+    /// The auto-install config file: its mode, the printers to install, whether NAPS2 profiles go
+    /// with them, and the auth record that ties it to one PC's setup.
+    /// </summary>
+    public class SimpleAutoInstallConfig
+    {
+        public AutoInstallMode Mode { get; set; }
+        public bool InstallNaps2 { get; set; }
+        public List<SimplePrinterConfig> Printers { get; set; } = new();
+        public AutoInstallAuthInfo? Auth { get; set; }
+
+        /// <summary>The config's file name in the program folder.</summary>
+        public const string FileName = "SYDATRA_AutoInstall.json";
+
+        private static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new()
+        {
+            WriteIndented = true,
+            Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() }
+        };
+
+        public string ToJson() => System.Text.Json.JsonSerializer.Serialize(this, JsonOptions);
+
+        /// <summary>Throws JsonException for text that is not such a config.</summary>
+        public static SimpleAutoInstallConfig FromJson(string json) =>
+            System.Text.Json.JsonSerializer.Deserialize<SimpleAutoInstallConfig>(json, JsonOptions)
+            ?? throw new System.Text.Json.JsonException("빈 설정 파일입니다.");
+    }
 }

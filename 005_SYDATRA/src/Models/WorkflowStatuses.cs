@@ -26,6 +26,24 @@ namespace SYDATRA.Models
     }
 
     /// <summary>
+    /// SemiAuto loads the config's printers into the window for the user to install; FullAuto
+    /// installs them at once.
+    /// </summary>
+    public enum AutoInstallMode
+    {
+        SemiAuto = 0,
+        FullAuto = 1
+    }
+
+    public enum AutoInstallWorkflowAction
+    {
+        None = 0,
+        SpoolerReset = 1,
+        SemiAuto = 2,
+        FullAuto = 3
+    }
+
+    /// <summary>
     /// Zero is success; NoNetworkPrinters and NoBackupTargets mean nothing was saved, kept apart
     /// from SaveFailed and Error.
     /// </summary>
