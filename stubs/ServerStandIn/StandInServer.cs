@@ -11,11 +11,13 @@ public sealed class StandInServer : HttpListenerHost
 {
     private readonly DriverCatalog _catalog;
     private readonly string _dataFolder;
+    private readonly AccountsAndBackups _accounts;
 
     private StandInServer(int port, string dataFolder, DriverCatalog catalog) : base($"http://127.0.0.1:{port}/")
     {
         _catalog = catalog;
         _dataFolder = dataFolder;
+        _accounts = new AccountsAndBackups(dataFolder);
         BaseAddress = new Uri($"http://127.0.0.1:{port}/");
     }
 
@@ -42,6 +44,13 @@ public sealed class StandInServer : HttpListenerHost
                 Reply(context, 200, "application/zip", package);
                 return;
             }
+        }
+
+        if (path.StartsWith("/api/v2/Auth/", StringComparison.Ordinal) || path.StartsWith("/api/v2/Backup", StringComparison.Ordinal))
+        {
+            var (code, node) = _accounts.Answer(request, path);
+            Reply(context, code, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(node.ToJsonString()));
+            return;
         }
 
         var (status, body) = (request.HttpMethod, path) switch

@@ -4,6 +4,7 @@ using SYDATRA.ViewModels;
 
 namespace SYDATRA.Tests;
 
+[Collection("Devices")] // the saved login file is shared with the login tests
 public class SydatraServicesTests
 {
     private static InstalledBackupCollectionResult PcState(string deviceId = "PC-01", string printerModel = "E87640", string scannerName = "HP Scan") => new()

@@ -36,9 +36,29 @@ namespace SYDATRA.Models
         public UnattendedExitCode ExitCode { get; set; }
     }
 
-    public class BackupSaveProgress { }
-    public class BackupSaveWorkflowResult { }
-    public class BackupSourcePreviewResult { }
+    public class BackupSaveProgress
+    {
+        public BackupSaveProgressStage Stage { get; set; }
+        public string Message { get; set; } = string.Empty;
+    }
+
+    public class BackupSaveWorkflowResult
+    {
+        public BackupSaveWorkflowStatus Status { get; set; }
+        public string Message { get; set; } = string.Empty;
+        public PrinterBackupResponse? SavedBackup { get; set; }
+    }
+
+    /// <summary>
+    /// What a backup or export of this PC would hold: its collected printers and scanners and
+    /// the scanner addresses of its NAPS2 profiles.
+    /// </summary>
+    public class BackupSourcePreviewResult
+    {
+        public InstalledBackupCollectionResult Collection { get; set; } = new();
+        public List<string> Naps2ProfileIpAddresses { get; set; } = new();
+    }
+
     public class CreateShortcutWorkflowResult { }
     public class DirectInstallCallbacks { }
     /// <summary>
@@ -64,7 +84,13 @@ namespace SYDATRA.Models
         public string Message { get; set; } = string.Empty;
     }
 
-    public class ExportConfigWorkflowResult { }
+    public class ExportConfigWorkflowResult
+    {
+        public ExportConfigWorkflowStatus Status { get; set; }
+        public string Message { get; set; } = string.Empty;
+        public int PrinterCount { get; set; }
+    }
+
     public class FullAutoInstallResult
     {
         public int PreparedCount { get; set; }
@@ -180,7 +206,39 @@ namespace SYDATRA.Models
     }
 
     public class NoticeContainer { }
-    public class PrinterBackupResponse { }
+    /// <summary>
+    /// One PC's printer backup on the server: where it is filed (site, department), when it was
+    /// saved, and the printers, scanners and NAPS2 profiles it holds.
+    /// </summary>
+    public class PrinterBackupResponse
+    {
+        public string? BackupId { get; set; }
+        public string? PcName { get; set; }
+        public string? DeviceId { get; set; }
+        public int? SiteId { get; set; }
+        public string? SiteName { get; set; }
+        public int? DepartmentId { get; set; }
+        public string? DepartmentName { get; set; }
+        public DateTime? SavedAt { get; set; }
+        public List<SimplePrinterConfig> Printers { get; set; } = new();
+        public PrinterBackupSnapshot? Snapshot { get; set; }
+        public List<string> Naps2ProfileIpAddresses { get; set; } = new();
+    }
+
+    /// <summary>A site of the logged-in user's company.</summary>
+    public class SiteItem
+    {
+        public int Id { get; set; }
+        public string Name { get; set; } = string.Empty;
+    }
+
+    /// <summary>A department of a site.</summary>
+    public class DepartmentItem
+    {
+        public int Id { get; set; }
+        public string Name { get; set; } = string.Empty;
+    }
+
     /// <summary>
     /// One queue to install for a printer: its name, port, driver (standard or compatibility, or
     /// the fax driver) and print configuration. Preflight fills InfPath and DriverName, or

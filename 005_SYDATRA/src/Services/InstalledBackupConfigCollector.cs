@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using SYDATRA.Models;
 using SYDATRA.Services.Abstractions;
@@ -15,6 +16,12 @@ namespace SYDATRA.Services
     public class InstalledBackupConfigCollector : IInstalledBackupConfigCollector
     {
         private const int ModelQueryTimeoutMilliseconds = 1000;
+
+        /// <summary>
+        /// What the install adds to a printer's name in its queue names: paper size, colour,
+        /// variant and a clash number.
+        /// </summary>
+        private static readonly Regex OptionSuffix = new(@"( A3)?( 흑백| 컬러)( 양면| 후면급지)?( \(\d+\))?$");
 
         private readonly WindowsPrinterService _windowsPrinterService;
         private readonly PowerShellService _powerShellService;
@@ -68,7 +75,7 @@ namespace SYDATRA.Services
                 printers.Add(new SimplePrinterConfig
                 {
                     Ip = ip,
-                    Name = first.Name,
+                    Name = OptionSuffix.Replace(first.Name ?? string.Empty, string.Empty),
                     Manufacturer = snapshot.IsQuerySuccessful ? snapshot.Manufacturer : null,
                     Model = snapshot.IsQuerySuccessful ? snapshot.Model : first.DriverName,
                     Common = new SimplePrinterCommonConfig
