@@ -24,8 +24,7 @@ public sealed class AccountsAndBackups
     {
         if (request.HttpMethod == "POST" && path == "/api/v2/Auth/login")
             return Login(JsonNode.Parse(new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd()));
-        var token = request.Headers["Authorization"]?.Replace("Bearer ", string.Empty);
-        if (token == null || !_sessions.ContainsKey(token))
+        if (!IsSignedIn(request))
             return (401, Failure("로그인이 필요합니다."));
 
         var parts = path.Split('/', StringSplitOptions.RemoveEmptyEntries); // api v2 Backup ...
@@ -39,6 +38,13 @@ public sealed class AccountsAndBackups
             ("POST", "") when parts.Length == 3 => Save(JsonNode.Parse(new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd())),
             _ => (404, Failure("not found"))
         };
+    }
+
+    /// <summary>The request carries the bearer token of a session.</summary>
+    public bool IsSignedIn(HttpListenerRequest request)
+    {
+        var token = request.Headers["Authorization"]?.Replace("Bearer ", string.Empty);
+        return token != null && _sessions.ContainsKey(token);
     }
 
     private (int, JsonNode) Login(JsonNode? body)

@@ -1,6 +1,7 @@
 // Driver packages of the server stand-in: GET /drivers/<manufacturer folder>/<file>.zip answers a
 // zip built from the folder data/drivers/<manufacturer folder>/<file name without .zip>/ (INF files
-// and a dummy binary). Not the real driver server.
+// and a dummy binary); the NAPS2 package is zipped from data/naps2/ the same way. Not the real
+// driver server.
 using System.IO.Compression;
 
 namespace ServerStandIn;
@@ -15,9 +16,12 @@ public static class DriverPackages
             return null;
         var manufacturer = FindIgnoringCase(Path.Combine(dataFolder, "drivers"), parts[0]);
         var package = manufacturer == null ? null : FindIgnoringCase(manufacturer, Path.GetFileNameWithoutExtension(parts[1]));
-        if (package == null)
-            return null;
+        return package == null ? null : Zip(package);
+    }
 
+    /// <summary>The files of a folder, zipped with their paths inside it.</summary>
+    public static byte[] Zip(string package)
+    {
         using var buffer = new MemoryStream();
         using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, leaveOpen: true))
         {

@@ -46,6 +46,15 @@ public sealed class StandInServer : HttpListenerHost
             }
         }
 
+        if (request.HttpMethod == "GET" && path == "/api/v2/Naps2/package")
+        {
+            if (_accounts.IsSignedIn(request))
+                Reply(context, 200, "application/zip", DriverPackages.Zip(Path.Combine(_dataFolder, "naps2")));
+            else
+                Reply(context, 401, "application/json; charset=utf-8", Encoding.UTF8.GetBytes("{\"success\":false,\"message\":\"로그인이 필요합니다.\"}"));
+            return;
+        }
+
         if (path.StartsWith("/api/v2/Auth/", StringComparison.Ordinal) || path.StartsWith("/api/v2/Backup", StringComparison.Ordinal))
         {
             var (code, node) = _accounts.Answer(request, path);

@@ -59,7 +59,20 @@ namespace SYDATRA.Models
         public List<string> Naps2ProfileIpAddresses { get; set; } = new();
     }
 
-    public class CreateShortcutWorkflowResult { }
+    /// <summary>
+    /// How a shortcut or NAPS2 run ended; the counts and details are those of the printers a
+    /// NAPS2 profile run was given.
+    /// </summary>
+    public class CreateShortcutWorkflowResult
+    {
+        public CreateShortcutWorkflowStatus Status { get; set; }
+        public string Message { get; set; } = string.Empty;
+        public int TargetPrinterCount { get; set; }
+        public int SuccessCount { get; set; }
+        public int FailureCount { get; set; }
+        public List<string> Details { get; } = new();
+    }
+
     public class DirectInstallCallbacks { }
     /// <summary>
     /// A driver package downloaded and extracted for one printer, or why it was not.

@@ -129,21 +129,7 @@ namespace SYDATRA.Services
 
             foreach (XElement profile in document.Descendants("ScanProfile"))
             {
-                // The sources are tried in order: ConnectionUri host, then an IPv4 address inside
-                // DisplayName, then an "escl-ip:" device ID.
-                string ip = ExtractIpFromConnectionUri(profile);
-
-                if (string.IsNullOrWhiteSpace(ip))
-                {
-                    ip = ExtractIpFromDisplayName(profile);
-                }
-
-                if (string.IsNullOrWhiteSpace(ip))
-                {
-                    ip = ExtractIpFromDeviceId(profile);
-                }
-
-                string? normalizedIp = NormalizeIp(ip);
+                string? normalizedIp = ExtractProfileIp(profile);
                 if (!string.IsNullOrWhiteSpace(normalizedIp))
                 {
                     snapshot.IpAddresses.Add(normalizedIp);
@@ -158,6 +144,28 @@ namespace SYDATRA.Services
             }
 
             return snapshot;
+        }
+
+        /// <summary>
+        /// The scanner IPv4 address of one ScanProfile element, or an empty string.
+        /// </summary>
+        public static string ExtractProfileIp(XElement profile)
+        {
+            // The sources are tried in order: ConnectionUri host, then an IPv4 address inside
+            // DisplayName, then an "escl-ip:" device ID.
+            string ip = ExtractIpFromConnectionUri(profile);
+
+            if (string.IsNullOrWhiteSpace(ip))
+            {
+                ip = ExtractIpFromDisplayName(profile);
+            }
+
+            if (string.IsNullOrWhiteSpace(ip))
+            {
+                ip = ExtractIpFromDeviceId(profile);
+            }
+
+            return NormalizeIp(ip);
         }
 
         private static void AddProfileMatchText(Naps2ProfileSnapshot snapshot, string value)
