@@ -18,10 +18,14 @@ public sealed class StandInServer : HttpListenerHost
         _catalog = catalog;
         _dataFolder = dataFolder;
         _accounts = new AccountsAndBackups(dataFolder);
+        DirectInstall = new DirectInstallApi(dataFolder, $"http://127.0.0.1:{port}/");
         BaseAddress = new Uri($"http://127.0.0.1:{port}/");
     }
 
     public Uri BaseAddress { get; }
+
+    /// <summary>Direct install: domains, prefixes, URL creation and its subscription check.</summary>
+    public DirectInstallApi DirectInstall { get; }
 
     /// <summary>Scanner WSD reports received (POST /api/v2/DriverApi/scanner-wsd), oldest first.</summary>
     public List<JsonObject> ScannerReports { get; } = new();
@@ -52,6 +56,15 @@ public sealed class StandInServer : HttpListenerHost
                 Reply(context, 200, "application/zip", DriverPackages.Zip(Path.Combine(_dataFolder, "naps2")));
             else
                 Reply(context, 401, "application/json; charset=utf-8", Encoding.UTF8.GetBytes("{\"success\":false,\"message\":\"로그인이 필요합니다.\"}"));
+            return;
+        }
+
+        if (path.StartsWith("/api/v2/DirectInstall/", StringComparison.Ordinal))
+        {
+            var (code, node) = _accounts.IsSignedIn(request)
+                ? DirectInstall.Answer(request, path)
+                : (401, new JsonObject { ["errorCode"] = "Unauthorized", ["message"] = "로그인이 필요합니다." });
+            Reply(context, code, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(node.ToJsonString()));
             return;
         }
 

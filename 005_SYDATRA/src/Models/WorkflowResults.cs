@@ -73,7 +73,17 @@ namespace SYDATRA.Models
         public List<string> Details { get; } = new();
     }
 
-    public class DirectInstallCallbacks { }
+    /// <summary>
+    /// What the caller of a direct install gives: progress (null percent for steps without one),
+    /// the configuration callback and where the result goes.
+    /// </summary>
+    public class DirectInstallCallbacks
+    {
+        public Action<int?, string> ProgressReporter { get; set; } = (_, _) => { };
+        public Action<AlroDor.Core.Models.PrinterInfo, AlroDor.Core.Models.DbDriverSearchResult?, SimplePrinterConfig> ApplyPrinterConfiguration { get; set; } = (_, _, _) => { };
+        public Action<InstallWorkflowResult>? ResultReporter { get; set; }
+    }
+
     /// <summary>
     /// A driver package downloaded and extracted for one printer, or why it was not.
     /// </summary>

@@ -35,21 +35,27 @@ namespace SYDATRA.Services
         public string? PrefixPolicy { get; set; }
     }
 
+    /// <summary>The prefixes of a domain, or the server's error.</summary>
     public class DirectInstallResponse
     {
         public string? ErrorCode { get; set; }
         public string? Message { get; set; }
+        public System.Collections.Generic.List<DirectInstallPrefixResponse> Prefixes { get; set; } = new();
     }
 
+    /// <summary>A created direct-install URL with the queue names it assigned, or the server's error.</summary>
     public class DirectInstallCreateResponse
     {
         public string? ErrorCode { get; set; }
         public string? Message { get; set; }
+        public string? Url { get; set; }
+        public System.Collections.Generic.List<string> QueueNames { get; set; } = new();
     }
 
     public class DirectInstallDomainsResponse
     {
         public string? ErrorCode { get; set; }
         public string? Message { get; set; }
+        public System.Collections.Generic.List<DirectInstallDomainResponse> Domains { get; set; } = new();
     }
 }

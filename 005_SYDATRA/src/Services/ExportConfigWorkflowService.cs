@@ -71,7 +71,8 @@ namespace SYDATRA.Services
             }
         }
 
-        private static SimplePrinterConfig ToConfig(PrinterInfo printer) => new()
+        /// <summary>A printer's install choices as a config.</summary>
+        public static SimplePrinterConfig ToConfig(PrinterInfo printer) => new()
         {
             Ip = printer.IP,
             Name = printer.PrinterName,
