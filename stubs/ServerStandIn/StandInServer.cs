@@ -81,6 +81,7 @@ public sealed class StandInServer : HttpListenerHost
                 request.QueryString["manufacturer"] ?? string.Empty,
                 request.QueryString["model"] ?? string.Empty),
             ("POST", "/api/v2/DriverApi/scanner-wsd") => RecordScannerReport(request),
+            ("GET", "/api/v2/Notice") => (200, JsonNode.Parse(File.ReadAllText(Path.Combine(_dataFolder, "notices.json")))!.AsObject()),
             ("POST", "/api/v2/ErrorReport/install") => Record(request, ErrorReports, "install error reports"),
             _ => (404, new JsonObject { ["success"] = false, ["message"] = "not found" })
         };

@@ -228,7 +228,16 @@ namespace SYDATRA.Models
         public string IpAddress { get; set; } = string.Empty;
     }
 
-    public class NoticeContainer { }
+    /// <summary>
+    /// The server's notices, newest first; IsFromCache when they are the last ones saved on disk
+    /// because the server did not answer.
+    /// </summary>
+    public class NoticeContainer
+    {
+        public List<NoticeInfo> Notices { get; set; } = new();
+        public bool IsFromCache { get; set; }
+    }
+
     /// <summary>
     /// One PC's printer backup on the server: where it is filed (site, department), when it was
     /// saved, and the printers, scanners and NAPS2 profiles it holds.
