@@ -22,10 +22,10 @@ namespace SYDATRA.Services
             var text = (targetText ?? string.Empty).Trim();
             if (text.Length == 0)
             {
-                var subnet = GetLocalSubnetAddresses();
-                return subnet.Count > 0
-                    ? (subnet, null)
-                    : (subnet, "이 PC의 네트워크 주소를 찾을 수 없습니다. 검색할 IP를 입력하세요.");
+                var subnet = GetLocalSubnetRangeText();
+                return subnet != null
+                    ? ResolveTargetAddresses(subnet)
+                    : (new List<string>(), "이 PC의 네트워크 주소를 찾을 수 없습니다. 검색할 IP를 입력하세요.");
             }
 
             var parts = text.Split('-');
@@ -56,9 +56,9 @@ namespace SYDATRA.Services
 
         /// <summary>
         /// The hosts 1-254 of the /24 around the first IPv4 address of an active, non-loopback
-        /// network adapter.
+        /// network adapter, as a target text ("192.0.2.1-254"); null when there is none.
         /// </summary>
-        private static List<string> GetLocalSubnetAddresses()
+        public string? GetLocalSubnetRangeText()
         {
             var local = NetworkInterface.GetAllNetworkInterfaces()
                 .Where(adapter => adapter.OperationalStatus == OperationalStatus.Up
@@ -68,11 +68,11 @@ namespace SYDATRA.Services
                 .FirstOrDefault(address => address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(address));
             if (local == null)
             {
-                return new List<string>();
+                return null;
             }
 
             var bytes = local.GetAddressBytes();
-            return Enumerable.Range(1, 254).Select(host => $"{bytes[0]}.{bytes[1]}.{bytes[2]}.{host}").ToList();
+            return $"{bytes[0]}.{bytes[1]}.{bytes[2]}.1-254";
         }
     }
 }

@@ -12,6 +12,11 @@ namespace SYDATRA.Services.Abstractions
         /// The program folder is passed in, so where the config is looked up depends on the caller.
         /// </summary>
         Task<AutoInstallConfigLoadResult> LoadAsync(bool unattendedMode, string programFolder);
+
+        /// <summary>
+        /// A config file picked by hand, under the same auth check.
+        /// </summary>
+        Task<AutoInstallConfigLoadResult> LoadFileAsync(string configPath);
     }
 
     public interface IAutoInstallConfigService
