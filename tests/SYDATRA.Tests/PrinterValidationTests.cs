@@ -126,10 +126,13 @@ public class PrinterValidationTests : IClassFixture<ServerStandInFixture>
         new PrinterConfigurationService().ApplyPrinterConfiguration(printer, null, config, false);
         var noConfig = new PrinterInfo(Epson) { IppQueried = true };
         new PrinterConfigurationService().ApplyPrinterConfiguration(noConfig, null, null, false);
+        var anotherIsDefault = new PrinterInfo(Epson) { IppQueried = true };
+        new PrinterConfigurationService().ApplyPrinterConfiguration(anotherIsDefault, null, null, isAnyDefaultExist: true);
 
         Assert.True(printer.A4Options.InstallMono);
         Assert.False(printer.A4Options.InstallColor || printer.A4Options.ColorDuplex || printer.A4Options.MonoRearTray || printer.IsDefaultPrinter);
         Assert.True(noConfig.IsDefaultPrinter);
+        Assert.False(anotherIsDefault.IsDefaultPrinter);
     }
 
     [Fact]

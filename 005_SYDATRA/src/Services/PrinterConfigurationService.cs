@@ -12,9 +12,10 @@ public class PrinterConfigurationService : IPrinterConfigurationService
 {
     /// <summary>
     /// Database driver data is applied first and the saved config second, so restored user choices
-    /// override the defaults that ApplyDefaultPrinterSettings sets. When no config is given, the
-    /// printer is marked as the default printer, but only if some capability data (a database
-    /// result or an earlier IPP query) exists.
+    /// override the defaults that ApplyDefaultPrinterSettings sets. When no config is given and no
+    /// other printer is the default (isAnyDefaultExist), the printer is marked as the default
+    /// printer, but only if some capability data (a database result or an earlier IPP query)
+    /// exists.
     /// </summary>
     public void ApplyPrinterConfiguration(PrinterInfo printer, DbDriverSearchResult? dbResult, SimplePrinterConfig? config, bool isAnyDefaultExist)
     {
@@ -212,7 +213,7 @@ public class PrinterConfigurationService : IPrinterConfigurationService
         }
         else
         {
-            if (dbResult.HasValue || printer.IppQueried)
+            if ((dbResult.HasValue || printer.IppQueried) && !isAnyDefaultExist)
             {
                 printer.IsDefaultPrinter = true;
             }

@@ -99,11 +99,14 @@ namespace SYDATRA.ViewModels
 
         /// <summary>
         /// The driver result and saved config onto a printer; another listed default printer keeps
-        /// this one from becoming the default.
+        /// this one from becoming the default. Scans call it off the UI thread, so the list is read
+        /// on the UI thread.
         /// </summary>
         private void ApplyPrinterConfiguration(PrinterInfo printer, DbDriverSearchResult? dbResult, SimplePrinterConfig config)
         {
-            _printerConfigurationService.ApplyPrinterConfiguration(printer, dbResult, config, Printers.Any(p => p != printer && p.IsDefaultPrinter));
+            var isAnyDefaultExist = false;
+            OnUi(() => isAnyDefaultExist = Printers.Any(p => p != printer && p.IsDefaultPrinter));
+            _printerConfigurationService.ApplyPrinterConfiguration(printer, dbResult, config, isAnyDefaultExist);
         }
 
         private void OnPrinterPropertyChanged(object? sender, PropertyChangedEventArgs e)

@@ -11,7 +11,10 @@ namespace SYDATRA.Views
         public LoginWindow()
         {
             InitializeComponent();
-            Owner = Application.Current.MainWindow;
+            if (Application.Current.MainWindow?.IsVisible == true)
+            {
+                Owner = Application.Current.MainWindow;
+            }
         }
 
         private async void OnLogin(object sender, RoutedEventArgs e)
