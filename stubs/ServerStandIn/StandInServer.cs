@@ -80,7 +80,7 @@ public sealed class StandInServer : HttpListenerHost
             ("GET", "/api/v2/DriverApi/search") => _catalog.Search(
                 request.QueryString["manufacturer"] ?? string.Empty,
                 request.QueryString["model"] ?? string.Empty),
-            ("POST", "/api/v2/DriverApi/scanner-wsd") => RecordScannerReport(request),
+            ("POST", "/api/v2/DriverApi/scanner-wsd") => Record(request, ScannerReports, "scanner WSD report"),
             ("GET", "/api/v2/Notice") => (200, JsonNode.Parse(File.ReadAllText(Path.Combine(_dataFolder, "notices.json")))!.AsObject()),
             ("POST", "/api/v2/ErrorReport/install") => Record(request, ErrorReports, "install error reports"),
             _ => (404, new JsonObject { ["success"] = false, ["message"] = "not found" })
@@ -88,8 +88,11 @@ public sealed class StandInServer : HttpListenerHost
         Reply(context, status, "application/json; charset=utf-8", Encoding.UTF8.GetBytes(body.ToJsonString()));
     }
 
-    /// <summary>Keeps the JSON body of a request and prints it.</summary>
-    private static (int, JsonObject) Record(HttpListenerRequest request, List<JsonNode> into, string what)
+    /// <summary>
+    /// Keeps the JSON body of a request (a T: an object for scanner reports, any JSON for error
+    /// reports) and prints it.
+    /// </summary>
+    private static (int, JsonObject) Record<T>(HttpListenerRequest request, List<T> into, string what) where T : JsonNode
     {
         using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
         JsonNode? body;
@@ -101,31 +104,11 @@ public sealed class StandInServer : HttpListenerHost
         {
             body = null;
         }
-        if (body is null)
-            return (400, new JsonObject { ["success"] = false, ["message"] = "JSON expected" });
+        if (body is not T report)
+            return (400, new JsonObject { ["success"] = false, ["message"] = typeof(T) == typeof(JsonObject) ? "JSON object expected" : "JSON expected" });
         lock (into)
-            into.Add(body);
-        Console.WriteLine($"{what}: {body.ToJsonString()}");
-        return (200, new JsonObject { ["success"] = true });
-    }
-
-    private (int, JsonObject) RecordScannerReport(HttpListenerRequest request)
-    {
-        using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
-        JsonNode? body;
-        try
-        {
-            body = JsonNode.Parse(reader.ReadToEnd());
-        }
-        catch (System.Text.Json.JsonException)
-        {
-            body = null;
-        }
-        if (body is not JsonObject report)
-            return (400, new JsonObject { ["success"] = false, ["message"] = "JSON object expected" });
-        lock (ScannerReports)
-            ScannerReports.Add(report);
-        Console.WriteLine($"scanner WSD report: {report.ToJsonString()}");
+            into.Add(report);
+        Console.WriteLine($"{what}: {report.ToJsonString()}");
         return (200, new JsonObject { ["success"] = true });
     }
 }
