@@ -23,6 +23,8 @@ namespace SYDATRA.ViewModels
     {
         private static readonly Brush DefaultOverallProgressBrush = Frozen(Color.FromRgb(0x6A, 0x5A, 0x8C));
         private static readonly Brush DefaultCurrentProgressBrush = Frozen(Color.FromRgb(0x4E, 0x9A, 0x6A));
+        /// <summary>A backup save's steps: its last stage is the number of stages.</summary>
+        private const int BackupSaveStageCount = (int)BackupSaveProgressStage.SaveToServer;
         private int _overallTotalSteps;
         private bool _isProgressPanelVisible;
         private FullAutoInstallResult? _lastFullAutoInstallResult;
@@ -158,6 +160,29 @@ namespace SYDATRA.ViewModels
             _exclusiveOperationGuard.Exit();
         }
 
+        /// <summary>
+        /// A long command's frame: nothing runs while another operation holds the guard; the work
+        /// runs with the simple progress display and ends in SetReadyState whatever happens.
+        /// </summary>
+        private async Task RunExclusiveOperationAsync(string operationName, Func<Task> work)
+        {
+            if (!TryBeginExclusiveUiOperation(operationName))
+            {
+                return;
+            }
+
+            try
+            {
+                BeginSimpleOverallProgress(operationName);
+                await work();
+            }
+            finally
+            {
+                EndExclusiveUiOperation();
+                SetReadyState();
+            }
+        }
+
         private void ShowOverallProgress(OperationProgressPresentation presentation)
         {
             _overallTotalSteps = presentation.TotalSteps;
@@ -234,53 +259,49 @@ namespace SYDATRA.ViewModels
             }
 
             var name = detailed ? "상세검색" : "빠른검색";
-            if (!TryBeginExclusiveUiOperation(name))
+            await RunExclusiveOperationAsync(name, async () =>
             {
+                _scanCts = new CancellationTokenSource();
+                IsScanning = true;
+                try
+                {
+                    await RunScanAsync(name, detailed, _scanCts.Token);
+                }
+                finally
+                {
+                    IsScanning = false;
+                    IsStopping = false;
+                }
+            });
+        }
+
+        private async Task RunScanAsync(string name, bool detailed, CancellationToken cancellationToken)
+        {
+            LeaveInstalledMode();
+
+            var context = new ScanWorkflowContext
+            {
+                TargetText = TargetIpAddress,
+                TimeoutSecondsText = SnmpSearchTimeoutSeconds,
+                CancellationToken = cancellationToken,
+                ProgressReporter = (percent, message) => OnUi(() => UpdateProgress(percent, message)),
+                PrinterFound = printer => OnUi(() => _printerCollectionWorkflowService.AddOrUpdatePrinter(Printers, printer))
+            };
+            var result = detailed
+                ? await _scanWorkflowService.ScanAndEnrichAsync(context)
+                : await _scanWorkflowService.FastScanAndEnrichAsync(context);
+            if (result.ErrorMessage != null)
+            {
+                StatusMessage = result.ErrorMessage;
+                ShowMessage(result.ErrorMessage, "검색", MessageBoxImage.Warning);
                 return;
             }
 
-            _scanCts = new CancellationTokenSource();
-            IsScanning = true;
-            try
-            {
-                BeginSimpleOverallProgress(name);
-                if (CurrentMode == ListMode.Installed)
-                {
-                    Printers.Clear();
-                    CurrentMode = ListMode.Discovery;
-                }
-
-                var context = new ScanWorkflowContext
-                {
-                    TargetText = TargetIpAddress,
-                    TimeoutSecondsText = SnmpSearchTimeoutSeconds,
-                    CancellationToken = _scanCts.Token,
-                    ProgressReporter = (percent, message) => OnUi(() => UpdateProgress(percent, message)),
-                    PrinterFound = printer => OnUi(() => _printerCollectionWorkflowService.AddOrUpdatePrinter(Printers, printer))
-                };
-                var result = detailed
-                    ? await _scanWorkflowService.ScanAndEnrichAsync(context)
-                    : await _scanWorkflowService.FastScanAndEnrichAsync(context);
-                if (result.ErrorMessage != null)
-                {
-                    StatusMessage = result.ErrorMessage;
-                    ShowMessage(result.ErrorMessage, "검색", MessageBoxImage.Warning);
-                    return;
-                }
-
-                CompleteOverallProgress(result.Cancelled ? $"{name} 중지" : $"{name} 완료");
-                StatusMessage = result.Cancelled
-                    ? $"검색이 중지되었습니다. 프린터 {result.FoundCount}대 발견"
-                    : $"검색 완료: 프린터 {result.FoundCount}대 발견";
-                await ReportScanFindingsAsync();
-            }
-            finally
-            {
-                IsScanning = false;
-                IsStopping = false;
-                EndExclusiveUiOperation();
-                SetReadyState();
-            }
+            CompleteOverallProgress(result.Cancelled ? $"{name} 중지" : $"{name} 완료");
+            StatusMessage = result.Cancelled
+                ? $"검색이 중지되었습니다. 프린터 {result.FoundCount}대 발견"
+                : $"검색 완료: 프린터 {result.FoundCount}대 발견";
+            await ReportScanFindingsAsync();
         }
 
         /// <summary>
@@ -321,14 +342,8 @@ namespace SYDATRA.ViewModels
                 return;
             }
 
-            if (!TryBeginExclusiveUiOperation("수동 추가"))
+            await RunExclusiveOperationAsync("수동 추가", async () =>
             {
-                return;
-            }
-
-            try
-            {
-                BeginSimpleOverallProgress("수동 추가");
                 UpdateProgress(0, $"{address} 확인 중...");
                 var result = await _manualAddPrinterWorkflowService.ExecuteAsync(address, (printer, dbResult) => ApplyPrinterConfiguration(printer, dbResult, null!));
                 if (result.Status == ManualAddPrinterWorkflowStatus.Success && result.PrinterInfo != null)
@@ -342,12 +357,7 @@ namespace SYDATRA.ViewModels
                 CompleteOverallProgress("수동 추가 실패");
                 StatusMessage = result.ErrorMessage ?? "프린터를 찾을 수 없습니다.";
                 ShowMessage(StatusMessage, "수동 추가", MessageBoxImage.Warning);
-            }
-            finally
-            {
-                EndExclusiveUiOperation();
-                SetReadyState();
-            }
+            });
         }
 
         // ---- list editing ----
@@ -429,31 +439,23 @@ namespace SYDATRA.ViewModels
             RequestContext = _installRequestContext
         };
 
-        private async Task InstallSelectedAsync()
+        private Task InstallSelectedAsync()
         {
-            if (!TryBeginExclusiveUiOperation("프린터 설치"))
+            return RunExclusiveOperationAsync("프린터 설치", async () =>
             {
-                return;
-            }
-
-            try
-            {
-                BeginSimpleOverallProgress("프린터 설치");
-                var selected = Printers.Where(p => p.IsSelected).ToList();
-                ApplyToolbarInstallOptions(selected);
-                var result = await _printerInstallCoordinator.ExecuteAsync(selected, CreateInstallCallbacks());
-                await FinishInstallAsync(result, selected);
-            }
-            catch (Exception ex)
-            {
-                StatusMessage = "설치 오류";
-                ShowMessage($"설치 중 오류 발생: {ex.Message}", "오류", MessageBoxImage.Error);
-            }
-            finally
-            {
-                EndExclusiveUiOperation();
-                SetReadyState();
-            }
+                try
+                {
+                    var selected = Printers.Where(p => p.IsSelected).ToList();
+                    ApplyToolbarInstallOptions(selected);
+                    var result = await _printerInstallCoordinator.ExecuteAsync(selected, CreateInstallCallbacks());
+                    await FinishInstallAsync(result, selected);
+                }
+                catch (Exception ex)
+                {
+                    StatusMessage = "설치 오류";
+                    ShowMessage($"설치 중 오류 발생: {ex.Message}", "오류", MessageBoxImage.Error);
+                }
+            });
         }
 
         /// <summary>
@@ -519,8 +521,7 @@ namespace SYDATRA.ViewModels
         {
             if (CurrentMode == ListMode.Installed)
             {
-                Printers.Clear();
-                CurrentMode = ListMode.Discovery;
+                LeaveInstalledMode();
                 StatusMessage = "프린터 설치 모드";
                 return;
             }
@@ -528,31 +529,40 @@ namespace SYDATRA.ViewModels
             await LoadInstalledPrintersAsync();
         }
 
-        private async Task LoadInstalledPrintersAsync()
+        private Task LoadInstalledPrintersAsync()
         {
-            if (!TryBeginExclusiveUiOperation("설치된 프린터 조회"))
+            return RunExclusiveOperationAsync("설치된 프린터 조회", async () =>
             {
-                return;
-            }
-
-            try
-            {
-                BeginSimpleOverallProgress("설치된 프린터 조회");
                 var installed = await _installedPrinterWorkflowService.LoadInstalledPrintersAsync();
-                Printers.Clear();
-                foreach (var printer in installed)
-                {
-                    Printers.Add(printer);
-                }
-
-                CurrentMode = ListMode.Installed;
+                ShowInstalledPrinters(installed);
                 CompleteOverallProgress("설치된 프린터 조회 완료");
                 StatusMessage = $"설치된 프린터 {installed.Count}개";
-            }
-            finally
+            });
+        }
+
+        /// <summary>
+        /// The list shows the installed queues (installed mode).
+        /// </summary>
+        private void ShowInstalledPrinters(IEnumerable<PrinterInfo> installed)
+        {
+            Printers.Clear();
+            foreach (var printer in installed)
             {
-                EndExclusiveUiOperation();
-                SetReadyState();
+                Printers.Add(printer);
+            }
+
+            CurrentMode = ListMode.Installed;
+        }
+
+        /// <summary>
+        /// The installed queues leave the list when it goes back to discovery.
+        /// </summary>
+        private void LeaveInstalledMode()
+        {
+            if (CurrentMode == ListMode.Installed)
+            {
+                Printers.Clear();
+                CurrentMode = ListMode.Discovery;
             }
         }
 
@@ -560,14 +570,13 @@ namespace SYDATRA.ViewModels
         {
             var answer = MessageBoxService.Show("선택한 프린터를 삭제합니다.\n사용하지 않게 되는 드라이버도 함께 삭제하시겠습니까?",
                 "프린터 삭제", MessageBoxButton.YesNoCancel, MessageBoxImage.Question, null);
-            if (answer == MessageBoxResult.Cancel || answer == MessageBoxResult.None || !TryBeginExclusiveUiOperation("프린터 삭제"))
+            if (answer == MessageBoxResult.Cancel || answer == MessageBoxResult.None)
             {
                 return;
             }
 
-            try
+            await RunExclusiveOperationAsync("프린터 삭제", async () =>
             {
-                BeginSimpleOverallProgress("프린터 삭제");
                 var selected = Printers.Where(p => p.IsSelected).ToList();
                 _lastToolbarTargetCount = selected.Count;
                 var deleted = await _installedPrinterWorkflowService.DeleteInstalledPrintersAsync(selected, answer == MessageBoxResult.Yes,
@@ -575,11 +584,7 @@ namespace SYDATRA.ViewModels
                 var remaining = await _installedPrinterWorkflowService.LoadInstalledPrintersAsync();
                 _lastToolbarFailureCount = selected.Count(p => remaining.Any(r => r.PrinterName == p.PrinterName));
                 _lastToolbarSuccessCount = _lastToolbarTargetCount - _lastToolbarFailureCount;
-                Printers.Clear();
-                foreach (var printer in remaining)
-                {
-                    Printers.Add(printer);
-                }
+                ShowInstalledPrinters(remaining);
 
                 CompleteOverallProgress("프린터 삭제 완료");
                 StatusMessage = $"삭제: 성공 {_lastToolbarSuccessCount}개, 실패 {_lastToolbarFailureCount}개";
@@ -587,47 +592,25 @@ namespace SYDATRA.ViewModels
                 {
                     ShowMessage("일부 프린터를 삭제하지 못했습니다.", "프린터 삭제", MessageBoxImage.Warning);
                 }
-            }
-            finally
-            {
-                EndExclusiveUiOperation();
-                SetReadyState();
-            }
+            });
         }
 
-        private async Task ResetSpoolerAsync()
+        private Task ResetSpoolerAsync()
         {
-            if (!TryBeginExclusiveUiOperation("스풀러 초기화"))
+            return RunExclusiveOperationAsync("스풀러 초기화", async () =>
             {
-                return;
-            }
-
-            try
-            {
-                BeginSimpleOverallProgress("스풀러 초기화");
                 var reset = await _powerShellService.ResetSpoolerAsync();
                 CompleteOverallProgress(reset ? "스풀러 초기화 완료" : "스풀러 초기화 실패");
                 StatusMessage = reset ? "인쇄 스풀러를 초기화했습니다." : "인쇄 스풀러를 초기화하지 못했습니다.";
-            }
-            finally
-            {
-                EndExclusiveUiOperation();
-                SetReadyState();
-            }
+            });
         }
 
         // ---- shortcut and NAPS2 ----
 
-        private async Task RunShortcutWorkflowAsync(string name, Func<Action<int, string>, Task<CreateShortcutWorkflowResult>> run)
+        private Task RunShortcutWorkflowAsync(string name, Func<Action<int, string>, Task<CreateShortcutWorkflowResult>> run)
         {
-            if (!TryBeginExclusiveUiOperation(name))
+            return RunExclusiveOperationAsync(name, async () =>
             {
-                return;
-            }
-
-            try
-            {
-                BeginSimpleOverallProgress(name);
                 var result = await run((percent, message) => OnUi(() => UpdateProgress(percent, message)));
                 if (result.Status == CreateShortcutWorkflowStatus.Unauthorized)
                 {
@@ -637,12 +620,7 @@ namespace SYDATRA.ViewModels
                 CompleteOverallProgress(result.Status == CreateShortcutWorkflowStatus.Success ? $"{name} 완료" : $"{name} 실패");
                 StatusMessage = result.Message;
                 ShowMessage(result.Message, name, result.Status == CreateShortcutWorkflowStatus.Success ? MessageBoxImage.Information : MessageBoxImage.Warning);
-            }
-            finally
-            {
-                EndExclusiveUiOperation();
-                SetReadyState();
-            }
+            });
         }
 
         /// <summary>
@@ -723,16 +701,10 @@ namespace SYDATRA.ViewModels
         /// The config's printers, checked against the devices, fill the list for the user to
         /// install; the ones that do not match are listed in a message.
         /// </summary>
-        private async Task LoadSemiAutoConfigAsync(SimpleAutoInstallConfig config)
+        private Task LoadSemiAutoConfigAsync(SimpleAutoInstallConfig config)
         {
-            if (!TryBeginExclusiveUiOperation("설정 불러오기"))
+            return RunExclusiveOperationAsync("설정 불러오기", async () =>
             {
-                return;
-            }
-
-            try
-            {
-                BeginSimpleOverallProgress("설정 불러오기");
                 _loadedConfigInstallNaps2Requested = config.InstallNaps2;
                 var result = await _semiAutoInstallPreparationService.PrepareValidatedPrintersAsync(
                     config.Printers,
@@ -740,11 +712,7 @@ namespace SYDATRA.ViewModels
                     (ip, message) => OnUi(() => DetailStatusMessage = $"{ip}: {message}"),
                     ApplyPrinterConfiguration,
                     installNaps2Requested: config.InstallNaps2);
-                if (CurrentMode == ListMode.Installed)
-                {
-                    Printers.Clear();
-                    CurrentMode = ListMode.Discovery;
-                }
+                LeaveInstalledMode();
 
                 foreach (var printer in result.ValidatedPrinters)
                 {
@@ -758,12 +726,7 @@ namespace SYDATRA.ViewModels
                 {
                     ShowMessage(result.GetMismatchSummary(), "설정 불러오기", MessageBoxImage.Warning);
                 }
-            }
-            finally
-            {
-                EndExclusiveUiOperation();
-                SetReadyState();
-            }
+            });
         }
 
         private async Task RunFullAutoInstallAsync(SimpleAutoInstallConfig config)
@@ -823,25 +786,19 @@ namespace SYDATRA.ViewModels
         private async Task ExportConfigAsync()
         {
             var dialog = new Microsoft.Win32.SaveFileDialog { Filter = "자동 설치 설정 (*.json)|*.json", FileName = SimpleAutoInstallConfig.FileName, Title = "설정 내보내기" };
-            if (dialog.ShowDialog() != true || !TryBeginExclusiveUiOperation("설정 내보내기"))
+            if (dialog.ShowDialog() != true)
             {
                 return;
             }
 
-            try
+            await RunExclusiveOperationAsync("설정 내보내기", async () =>
             {
-                BeginSimpleOverallProgress("설정 내보내기");
-                var preview = await _backupSaveWorkflowService.GetPreviewAsync(progress => OnUi(() => UpdateProgress((int)progress.Stage * 100 / 6, progress.Message)));
+                var preview = await _backupSaveWorkflowService.GetPreviewAsync(progress => OnUi(() => UpdateProgress((int)progress.Stage * 100 / BackupSaveStageCount, progress.Message)));
                 var result = await _exportConfigWorkflowService.ExecuteAsync(Printers.Where(p => p.IsSelected).ToList(), dialog.FileName, preview);
                 CompleteOverallProgress(result.Status == ExportConfigWorkflowStatus.Success ? "설정 내보내기 완료" : "설정 내보내기 실패");
                 StatusMessage = result.Message;
                 ShowMessage(result.Message, "설정 내보내기", result.Status == ExportConfigWorkflowStatus.Success ? MessageBoxImage.Information : MessageBoxImage.Warning);
-            }
-            finally
-            {
-                EndExclusiveUiOperation();
-                SetReadyState();
-            }
+            });
         }
 
         // ---- direct install ----
@@ -854,14 +811,13 @@ namespace SYDATRA.ViewModels
         {
             var selected = Printers.Where(p => p.IsSelected).ToList();
             var window = new DirectInstallWindow(new DirectInstallViewModel(_directInstallWorkflowService, selected)) { Owner = Application.Current.MainWindow };
-            if (window.ShowDialog() != true || window.ViewModel.CreatedQueueNames.Count != selected.Count || !TryBeginExclusiveUiOperation("바로설치"))
+            if (window.ShowDialog() != true || window.ViewModel.CreatedQueueNames.Count != selected.Count)
             {
                 return;
             }
 
-            try
+            await RunExclusiveOperationAsync("바로설치", async () =>
             {
-                BeginSimpleOverallProgress("바로설치");
                 var results = new List<InstallWorkflowResult>();
                 await _printerInstallCoordinator.ExecuteDirectAsync(async () =>
                 {
@@ -879,12 +835,7 @@ namespace SYDATRA.ViewModels
                 });
                 CompleteOverallProgress("바로설치 완료");
                 StatusMessage = $"바로설치: 성공 {results.Sum(r => r.PrinterSuccessCount)}개, 실패 {results.Sum(r => r.FailedItems.Count)}개";
-            }
-            finally
-            {
-                EndExclusiveUiOperation();
-                SetReadyState();
-            }
+            });
         }
 
         // ---- cloud backup ----
@@ -926,7 +877,7 @@ namespace SYDATRA.ViewModels
             }
 
             var result = await _backupSaveWorkflowService.ExecuteAsync(SelectedSite?.Id, SelectedDepartment?.Id, siteName, departmentName,
-                progressCallback: progress => OnUi(() => UpdateOverallProgress((int)progress.Stage * 100 / 6, progress.Message, (int)progress.Stage, 6)));
+                progressCallback: progress => OnUi(() => UpdateOverallProgress((int)progress.Stage * 100 / BackupSaveStageCount, progress.Message, (int)progress.Stage, BackupSaveStageCount)));
             CompleteOverallProgress(result.Status == BackupSaveWorkflowStatus.Success ? "클라우드 백업 완료" : "클라우드 백업 실패");
             StatusMessage = result.Message;
             ShowMessage(result.Message, "클라우드 백업", result.Status == BackupSaveWorkflowStatus.Success ? MessageBoxImage.Information : MessageBoxImage.Warning);
