@@ -101,6 +101,16 @@ namespace SYDATRA.Services
         }
 
         /// <summary>
+        /// The Name of every object a Get- cmdlet lists, compared without regard to case; null
+        /// when the script failed.
+        /// </summary>
+        public async Task<HashSet<string>?> QueryNamesAsync(string cmdlet)
+        {
+            var items = await QueryJsonAsync($"{cmdlet} | Select-Object -Property Name | ConvertTo-Json");
+            return items?.Select(item => item.GetProperty("Name").GetString() ?? string.Empty).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
         /// A PowerShell literal string: single quotes, with a quote inside doubled.
         /// </summary>
         public static string Quote(string? text) => "'" + (text ?? string.Empty).Replace("'", "''") + "'";

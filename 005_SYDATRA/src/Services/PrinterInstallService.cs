@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Text.Json;
 using System.Threading.Tasks;
 using SYDATRA.Models;
 
@@ -34,7 +32,7 @@ namespace SYDATRA.Services
         public async Task<(bool Success, string Message)> InstallQueueAsync(PrinterInstallItem item)
         {
             var quotedName = PowerShellService.Quote(item.PrinterName);
-            var drivers = await NamesAsync("Get-PrinterDriver");
+            var drivers = await _powerShellService.QueryNamesAsync("Get-PrinterDriver");
             if (drivers == null || !drivers.Contains(item.DriverName!))
             {
                 var driver = await _powerShellService.RunScriptAsync(
@@ -46,7 +44,7 @@ namespace SYDATRA.Services
                 }
             }
 
-            var ports = await NamesAsync("Get-PrinterPort");
+            var ports = await _powerShellService.QueryNamesAsync("Get-PrinterPort");
             if (ports == null || !ports.Contains(item.PortName))
             {
                 var port = await _powerShellService.RunScriptAsync(
@@ -91,12 +89,6 @@ namespace SYDATRA.Services
             return configured.Success
                 ? (true, $"{item.PrinterName} 설치 완료")
                 : (false, $"인쇄 설정 실패: {configured.StandardError}");
-        }
-
-        private async Task<HashSet<string>?> NamesAsync(string cmdlet)
-        {
-            var items = await _powerShellService.QueryJsonAsync($"{cmdlet} | Select-Object -Property Name | ConvertTo-Json");
-            return items?.Select(item => item.GetProperty("Name").GetString() ?? string.Empty).ToHashSet(StringComparer.OrdinalIgnoreCase);
         }
     }
 }

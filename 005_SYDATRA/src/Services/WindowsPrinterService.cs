@@ -57,7 +57,7 @@ namespace SYDATRA.Services
         /// </summary>
         public async Task<List<string>> GetInstalledPrinterNamesAsync()
         {
-            return (await GetInstalledPrintersAsync())?.Select(p => p.Name ?? string.Empty).ToList() ?? new List<string>();
+            return (await _powerShellService.QueryNamesAsync("Get-Printer"))?.ToList() ?? new List<string>();
         }
 
         private static string Text(JsonElement item, string name) =>
