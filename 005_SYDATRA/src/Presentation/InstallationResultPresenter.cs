@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace SYDATRA.Presentation;
@@ -25,17 +26,7 @@ public class InstallationResultPresenter
             builder.AppendLine($"팩스: 성공 {faxSuccessCount}개, 실패 {faxFailureCount}개");
         }
 
-        foreach (var failed in printerFailedItems)
-        {
-            builder.AppendLine($"• {failed}");
-        }
-
-        foreach (var failed in scannerFailedItems)
-        {
-            builder.AppendLine($"• {failed}");
-        }
-
-        foreach (var failed in faxFailedItems)
+        foreach (var failed in printerFailedItems.Concat(scannerFailedItems).Concat(faxFailedItems))
         {
             builder.AppendLine($"• {failed}");
         }
