@@ -107,6 +107,22 @@ public class ScanWorkflowTests : IClassFixture<ServerStandInFixture>
     }
 
     [Fact]
+    public void Rescan_TheSameDeviceKeepsTheDefault()
+    {
+        var collection = new PrinterCollectionWorkflowService();
+        var printers = new ObservableCollection<PrinterInfo>();
+
+        foreach (var ip in new[] { Hp, Epson, Hp, Epson }) // a scan, then a rescan, as the window applies each found printer
+        {
+            var printer = new PrinterInfo(ip) { IppQueried = true };
+            new PrinterConfigurationService().ApplyPrinterConfiguration(printer, null, null, collection.HasOtherDefaultPrinter(printers, printer));
+            collection.AddOrUpdatePrinter(printers, printer);
+        }
+
+        Assert.Equal(new[] { (Hp, true), (Epson, false) }, printers.Select(p => (p.IP, p.IsDefaultPrinter)));
+    }
+
+    [Fact]
     public void Duplicate_GivesDistinctNamesAndOwnOptions()
     {
         var duplicate = new DuplicatePrinterWorkflowService(new AutoInstallConfigService(new PrinterConfigurationService()));
@@ -139,5 +155,53 @@ public class ScanWorkflowTests : IClassFixture<ServerStandInFixture>
         Assert.True(unknown.ForceShowA3Options && unknown.A3Options.InstallMono && asked == 2);
         Assert.True(edit.RemoveA3Option(unknown));
         Assert.False(unknown.ForceShowA3Options || unknown.A3Options.InstallMono);
+    }
+}
+
+/// <summary>
+/// Runs alone: its test caps the thread pool, as a PC with few cores has it.
+/// </summary>
+[CollectionDefinition("Capped thread pool", DisableParallelization = true)]
+public sealed class CappedThreadPoolCollection
+{
+}
+
+[Collection("Capped thread pool")]
+public class ScanWorkflowRangeTests : IClassFixture<ServerStandInFixture>
+{
+    private readonly ServerStandInFixture _server;
+
+    public ScanWorkflowRangeTests(ServerStandInFixture server) => _server = server;
+
+    [Fact]
+    public async Task DetailedScan_OfMoreSilentSnmpAddressesThanPoolThreadsFindsTheWsdPrinter()
+    {
+        // None answers SNMP on "public"; 127.0.0.72 answers WSD.
+        var silent = Enumerable.Range(73, 9).Select(last => $$$"""{"name":"p{{{last}}}","address":"127.0.0.{{{last}}}","community":"private"}""");
+        using var host = StartCustom($$$"""
+            {"devices":[{"name":"D330","address":"127.0.0.72","community":"private","wsd":{"uuid":"0f8e1d2c-0000-4000-8000-000000000072","manufacturer":"Sindoh","model":"D330"}},{{{string.Join(",", silent)}}}]}
+            """);
+        var printers = new List<PrinterInfo>();
+        var stalled = false;
+        var workflow = new ScanWorkflowService(new PrinterSearchService(), new SnmpPrinterScanner(new SnmpDeviceClient()), new DeviceDiscoveryClient(),
+            new PrinterEnrichmentService(new DriverSearchService(_server.CreateClient()), new IppPrinterService(), new WsdDiscoveryService(), (_, _) => { }));
+        ThreadPool.GetMinThreads(out var minWorkers, out var ports);
+        ThreadPool.GetMaxThreads(out var maxWorkers, out var maxPorts);
+        Assert.True(ThreadPool.SetMinThreads(Environment.ProcessorCount, ports) && ThreadPool.SetMaxThreads(8, maxPorts));
+        try
+        {
+            var scan = workflow.ScanAndEnrichAsync(new ScanWorkflowContext { TargetText = "127.0.0.72-81", TimeoutSecondsText = "1", PrinterFound = p => { lock (printers) printers.Add(p); } });
+            // Probes that block pool threads stall the capped pool: the cap is lifted then, and the test fails.
+            new Thread(() => stalled = !SpinWait.SpinUntil(() => scan.IsCompleted, TimeSpan.FromSeconds(30)) && ThreadPool.SetMaxThreads(maxWorkers, maxPorts)).Start();
+            await scan;
+        }
+        finally
+        {
+            ThreadPool.SetMaxThreads(maxWorkers, maxPorts);
+            ThreadPool.SetMinThreads(minWorkers, ports);
+        }
+
+        Assert.False(stalled);
+        Assert.Equal(("Sindoh", "D330"), (printers.Single().Manufacturer, printers.Single().Model));
     }
 }

@@ -47,5 +47,14 @@ namespace SYDATRA.Services
                 printer.IsDefaultPrinter = false;
             }
         }
+
+        /// <summary>
+        /// The row of the same address is the one a rescan or a repeated manual add replaces, so
+        /// it is not another default.
+        /// </summary>
+        public bool HasOtherDefaultPrinter(ObservableCollection<PrinterInfo> printers, PrinterInfo printer)
+        {
+            return printers.Any(p => p.IsDefaultPrinter && !string.Equals(p.IP, printer.IP, StringComparison.OrdinalIgnoreCase));
+        }
     }
 }

@@ -6,8 +6,8 @@ using AlroDor.Core.Services;
 namespace SYDATRA.Services
 {
     /// <summary>
-    /// Asks one address over SNMP for the printer's maker, model and serial, off the caller's
-    /// thread.
+    /// Asks one address over SNMP for the printer's maker, model and serial, on a thread of its
+    /// own.
     /// </summary>
     public class SnmpPrinterScanner
     {
@@ -20,7 +20,11 @@ namespace SYDATRA.Services
 
         public Task<PrinterDiscoverySnapshot> QueryAsync(string address, int timeoutMilliseconds, bool enableWalkFallback, CancellationToken cancellationToken)
         {
-            return Task.Run(() => _snmpDeviceClient.Query(address, null, SnmpQueryVersion.V1, timeoutMilliseconds, enableWalkFallback), cancellationToken);
+            // The query blocks its thread for up to the whole timeout: a thread of its own keeps a
+            // wide scan from starving the pool that the WSD/IPP fallback's waits complete on.
+            return Task.Factory.StartNew(
+                () => _snmpDeviceClient.Query(address, null, SnmpQueryVersion.V1, timeoutMilliseconds, enableWalkFallback),
+                cancellationToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
         }
     }
 }

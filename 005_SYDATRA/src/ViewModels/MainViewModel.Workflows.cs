@@ -107,7 +107,7 @@ namespace SYDATRA.ViewModels
         private void ApplyPrinterConfiguration(PrinterInfo printer, DbDriverSearchResult? dbResult, SimplePrinterConfig config)
         {
             var isAnyDefaultExist = false;
-            OnUi(() => isAnyDefaultExist = Printers.Any(p => p != printer && p.IsDefaultPrinter));
+            OnUi(() => isAnyDefaultExist = _printerCollectionWorkflowService.HasOtherDefaultPrinter(Printers, printer));
             _printerConfigurationService.ApplyPrinterConfiguration(printer, dbResult, config, isAnyDefaultExist);
         }
 

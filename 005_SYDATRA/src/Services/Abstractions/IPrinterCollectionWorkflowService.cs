@@ -16,5 +16,10 @@ namespace SYDATRA.Services.Abstractions
         /// 기본 프린터는 항상 하나만 유지
         /// </summary>
         void EnsureSingleDefaultPrinter(ObservableCollection<PrinterInfo> printers, PrinterInfo? changedPrinter);
+
+        /// <summary>
+        /// Whether a row of another device (another address) is the default.
+        /// </summary>
+        bool HasOtherDefaultPrinter(ObservableCollection<PrinterInfo> printers, PrinterInfo printer);
     }
 }
