@@ -134,6 +134,26 @@ public class BackupTests : IClassFixture<ServerStandInFixture>
     }
 
     [Fact]
+    public async Task Export_OfAnAddedPrinterThatAnswersNoPublicSnmpValidatesBackOnThisPc()
+    {
+        using var device = StartCustom("""
+            {"devices":[{"name":"WF-M5299","address":"127.0.0.45","community":"private","wsd":{"uuid":"0f8e1d2c-0000-4000-8000-000000000045","manufacturer":"EPSON","model":"WF-M5299 Series"}}]}
+            """);
+        var setup = new Setup(_server);
+        PrintSystemStandIn.Reset("""{ "printers": [ { "Name": "SYDATRA_3층 흑백", "DriverName": "EPSON WF-M5299 PS3", "PortName": "SYDATRA_127.0.0.45" } ], "ports": [ { "Name": "SYDATRA_127.0.0.45", "PrinterHostAddress": "127.0.0.45" } ] }""");
+        var added = (await new ManualAddPrinterWorkflowService(setup.Chain.Validation).ExecuteAsync(System.Net.IPAddress.Parse("127.0.0.45"), (_, _) => { }, timingOptions: InstallChain.Quick)).PrinterInfo!;
+        var path = Path.Combine(Path.GetTempPath(), $"export-{Guid.NewGuid():N}.json");
+
+        await setup.Export.ExecuteAsync([added], path);
+        var loaded = await setup.Loader.LoadFileAsync(path);
+        var prepared = await new SemiAutoInstallPreparationService(setup.Chain.Validation, setup.Chain.Catalog).PrepareValidatedPrintersAsync(loaded.Config!.Printers,
+            SydatraManagedPortHelper.ExtractIpAddress, (_, _) => { }, (p, db, c) => setup.Chain.Configuration.ApplyPrinterConfiguration(p, db, c, false), timingOptions: InstallChain.Quick);
+
+        Assert.Empty(prepared.Mismatches);
+        Assert.Equal(("3층", true), (prepared.ValidatedPrinters.Single().PrinterName, prepared.ValidatedPrinters[0].A4Options.InstallMono));
+    }
+
+    [Fact]
     public void LocationChange_IdsFirstThenNames()
     {
         var service = new CloudBackupWorkflowService(null!);

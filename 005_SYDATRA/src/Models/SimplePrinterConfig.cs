@@ -20,6 +20,9 @@ namespace SYDATRA.Models
         public SimplePrinterCommonConfig? Common { get; set; }
         public SimplePaperConfig? A4 { get; set; }
         public SimplePaperConfig? A3 { get; set; }
+
+        /// <summary>A copy that shares the common and paper settings.</summary>
+        public SimplePrinterConfig Clone() => (SimplePrinterConfig)MemberwiseClone();
     }
 
     /// <summary>

@@ -29,8 +29,8 @@ namespace SYDATRA.Services
         }
 
         /// <summary>
-        /// A selected printer installed on this PC is exported as collected there; any other with
-        /// the options chosen for it. The auth record is taken from the PC's state now.
+        /// A selected printer installed on this PC is exported as collected there, under its listed
+        /// maker and model; any other with the options chosen for it. The auth record is taken from the PC's state now.
         /// </summary>
         public async Task<ExportConfigWorkflowResult> ExecuteAsync(
             IEnumerable<PrinterInfo> selectedPrinters,
@@ -49,7 +49,9 @@ namespace SYDATRA.Services
                 var configs = selected
                     .Where(p => !string.IsNullOrWhiteSpace(p.IP))
                     .GroupBy(p => p.IP, StringComparer.OrdinalIgnoreCase)
-                    .Select(group => source.Collection.Printers.FirstOrDefault(c => string.Equals(c.Ip, group.Key, StringComparison.OrdinalIgnoreCase)) ?? ToConfig(group.First()))
+                    .Select(group => source.Collection.Printers.FirstOrDefault(c => string.Equals(c.Ip, group.Key, StringComparison.OrdinalIgnoreCase)) is { } installed
+                        ? WithListedModel(installed, group.First())
+                        : ToConfig(group.First()))
                     .ToList();
                 if (configs.Count == 0)
                 {
@@ -69,6 +71,25 @@ namespace SYDATRA.Services
             {
                 return new ExportConfigWorkflowResult { Status = ExportConfigWorkflowStatus.Error, Message = $"설정 내보내기 실패: {ex.Message}" };
             }
+        }
+
+        /// <summary>
+        /// An installed printer's collected config under the maker and model that the scanned list
+        /// knows (the collected ones are the driver name where the device does not answer SNMP);
+        /// a row of the installed list knows no maker and keeps the collected ones. The collected
+        /// config, which the auth record is computed from, stays as it is.
+        /// </summary>
+        private static SimplePrinterConfig WithListedModel(SimplePrinterConfig installed, PrinterInfo printer)
+        {
+            if (string.IsNullOrWhiteSpace(printer.Manufacturer))
+            {
+                return installed;
+            }
+
+            var config = installed.Clone();
+            config.Manufacturer = printer.Manufacturer;
+            config.Model = printer.Model;
+            return config;
         }
 
         /// <summary>A printer's install choices as a config.</summary>
