@@ -101,6 +101,30 @@ public class BackupTests : IClassFixture<ServerStandInFixture>
     }
 
     [Fact]
+    public async Task Restore_RebuildsEachQueueByItsNameSuffixWithTheWindowsDefault()
+    {
+        var setup = new Setup(_server);
+        PrintSystemStandIn.Reset("""
+            {
+              "printers": [
+                { "Name": "SYDATRA_3층 컬러복합기 흑백", "DriverName": "HP Color LaserJet Pro E87640 PCL-6 (V4)", "PortName": "SYDATRA_127.0.0.21" },
+                { "Name": "SYDATRA_3층 컬러복합기 흑백 양면", "DriverName": "HP Color LaserJet Pro E87640 PCL-6 (V4)", "PortName": "SYDATRA_127.0.0.21", "Default": true },
+                { "Name": "SYDATRA_3층 컬러복합기 A3 컬러", "DriverName": "HP Color LaserJet Pro E87640 PCL-6 (V4)", "PortName": "SYDATRA_127.0.0.21" }
+              ],
+              "ports": [ { "Name": "SYDATRA_127.0.0.21", "PrinterHostAddress": "127.0.0.21" } ]
+            }
+            """);
+        var collected = (await setup.BackupSave.GetPreviewAsync()).Collection.Printers;
+
+        PrintSystemStandIn.Reset();
+        await new FullAutoInstallService(new SemiAutoInstallPreparationService(setup.Chain.Validation, setup.Chain.Catalog), setup.Chain.Coordinator)
+            .ExecuteAsync(collected, (_, _) => { }, (p, db, c) => setup.Chain.Configuration.ApplyPrinterConfiguration(p, db, c, false), (_, _) => { }, timingOptions: InstallChain.Quick);
+
+        Assert.Equal(new[] { ("SYDATRA_3층 컬러복합기 흑백", false), ("SYDATRA_3층 컬러복합기 흑백 양면", true), ("SYDATRA_3층 컬러복합기 A3 컬러", false) },
+            PrintSystemStandIn.State()["printers"]!.AsArray().Select(p => ((string)p!["Name"]!, (bool)p["Default"]!)));
+    }
+
+    [Fact]
     public async Task Save_StatusesWithoutNetworkPrintersOrASession()
     {
         var setup = new Setup(_server);

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using AlroDor.Core.Models;
 using SYDATRA.Models;
 using SYDATRA.Services.Abstractions;
 
@@ -71,7 +72,6 @@ namespace SYDATRA.Services
                 var deviceQueues = queues.Where(q => string.Equals(q.HostAddress, ip, StringComparison.OrdinalIgnoreCase)).ToList();
                 var printQueues = deviceQueues.Where(q => !IsFax(q)).ToList();
                 var first = printQueues.FirstOrDefault() ?? deviceQueues[0];
-                var names = printQueues.Select(q => q.Name ?? string.Empty).ToList();
                 printers.Add(new SimplePrinterConfig
                 {
                     Ip = ip,
@@ -84,18 +84,8 @@ namespace SYDATRA.Services
                         IsDefault = deviceQueues.Any(q => q.IsDefault),
                         InstallFax = deviceQueues.Any(IsFax)
                     },
-                    A4 = new SimplePaperConfig
-                    {
-                        Black = names.Any(n => !n.Contains("컬러")),
-                        BlackSimplex = names.Any(n => !n.Contains("컬러") && !n.Contains("양면") && !n.Contains("후면급지")),
-                        BlackDuplex = names.Any(n => !n.Contains("컬러") && n.Contains("양면")),
-                        BlackRearTray = names.Any(n => !n.Contains("컬러") && n.Contains("후면급지")),
-                        Color = names.Any(n => n.Contains("컬러")),
-                        ColorSimplex = names.Any(n => n.Contains("컬러") && !n.Contains("양면") && !n.Contains("후면급지")),
-                        ColorDuplex = names.Any(n => n.Contains("컬러") && n.Contains("양면")),
-                        ColorRearTray = names.Any(n => n.Contains("컬러") && n.Contains("후면급지")),
-                        IsLongEdge = true
-                    }
+                    A4 = ToPaperConfig(printQueues, a3: false),
+                    A3 = ToPaperConfig(printQueues, a3: true)
                 });
             }
 
@@ -115,6 +105,53 @@ namespace SYDATRA.Services
                     }).ToList()
                 }
             };
+        }
+
+        /// <summary>
+        /// One paper size's queues and options, read from each queue name's option suffix (a
+        /// name without one is a mono simplex queue), and its default from the queue that is the
+        /// Windows default; no A3 config where no queue is A3.
+        /// </summary>
+        private static SimplePaperConfig? ToPaperConfig(List<InstalledPrinterInfo> printQueues, bool a3)
+        {
+            var paper = a3 ? null : new SimplePaperConfig { IsLongEdge = true };
+            foreach (var queue in printQueues)
+            {
+                var suffix = OptionSuffix.Match(queue.Name ?? string.Empty);
+                if (suffix.Groups[1].Success != a3)
+                {
+                    continue;
+                }
+
+                paper ??= new SimplePaperConfig { IsLongEdge = true };
+                var variant = suffix.Groups[3].Value switch { " 양면" => DefaultOption.Duplex, " 후면급지" => DefaultOption.RearTray, _ => DefaultOption.Simplex };
+                if (suffix.Groups[2].Value == " 컬러")
+                {
+                    paper.Color = true;
+                    paper.ColorSimplex |= variant == DefaultOption.Simplex;
+                    paper.ColorDuplex |= variant == DefaultOption.Duplex;
+                    paper.ColorRearTray |= variant == DefaultOption.RearTray;
+                    if (queue.IsDefault)
+                    {
+                        paper.ColorIsDefault = true;
+                        paper.ColorDefault = variant.ToString();
+                    }
+                }
+                else
+                {
+                    paper.Black = true;
+                    paper.BlackSimplex |= variant == DefaultOption.Simplex;
+                    paper.BlackDuplex |= variant == DefaultOption.Duplex;
+                    paper.BlackRearTray |= variant == DefaultOption.RearTray;
+                    if (queue.IsDefault)
+                    {
+                        paper.BlackIsDefault = true;
+                        paper.BlackDefault = variant.ToString();
+                    }
+                }
+            }
+
+            return paper;
         }
 
         private static void Report(Action<InstalledBackupCollectionProgress>? callback, InstalledBackupCollectionStage stage, string message)
