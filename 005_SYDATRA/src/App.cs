@@ -120,7 +120,7 @@ public class App : Application
             ManualAddPrinterWorkflowService = new ManualAddPrinterWorkflowService(validation),
             ExportConfigWorkflowService = new ExportConfigWorkflowService(backupSave, jsonMatch, auth),
             DirectInstallWorkflowService = new DirectInstallWorkflowService(http, auth),
-            CreateShortcutWorkflowService = new CreateShortcutWorkflowService(powerShell, http, auth, Environment.GetFolderPath(Environment.SpecialFolder.Desktop)),
+            CreateShortcutWorkflowService = new CreateShortcutWorkflowService(powerShell, http, auth, wsd, Environment.GetFolderPath(Environment.SpecialFolder.Desktop)),
             DuplicatePrinterWorkflowService = new DuplicatePrinterWorkflowService(autoInstallConfig),
             PrinterItemEditWorkflowService = new PrinterItemEditWorkflowService(),
             InstalledPrinterWorkflowService = new InstalledPrinterWorkflowService(windows, removal),

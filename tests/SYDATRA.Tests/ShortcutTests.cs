@@ -19,7 +19,7 @@ public class ShortcutTests : IClassFixture<ServerStandInFixture>
         _server = server;
         var http = server.CreateClient();
         _auth = new AuthenticationService(http, new CredentialsManager());
-        _workflow = new CreateShortcutWorkflowService(new PowerShellService(), http, _auth, _desktop);
+        _workflow = new CreateShortcutWorkflowService(new PowerShellService(), http, _auth, new WsdDiscoveryService(), _desktop);
     }
 
     private string Folder => Path.Combine(_desktop, "프린터 및 스캔");
@@ -63,5 +63,20 @@ public class ShortcutTests : IClassFixture<ServerStandInFixture>
         Assert.Equal((CreateShortcutWorkflowStatus.Success, 1), (second.Status, second.SuccessCount));
         Assert.Equal(new[] { "127.0.0.21", "127.0.0.50" }, collected.Order());
         Assert.Single(Naps2ProfileScannerCollector.ParseProfileSnapshot(Path.Combine(Folder, "Naps2", "data", "profiles.xml")).MatchTexts, t => t == "HP Color LaserJet Managed MFP E87640 (127.0.0.21)");
+    }
+
+    [Fact]
+    public async Task Naps2ForAPrinterAddedByHand_ProbesItsEsclBaseFirst()
+    {
+        PrintSystemStandIn.Reset();
+        await _auth.LoginAsync("20261214", "sydatra-1234", remember: false);
+        var added = (await new ManualAddPrinterWorkflowService(new InstallChain(_server).Validation).ExecuteAsync(System.Net.IPAddress.Parse(Hp),
+            (printer, db) => new PrinterConfigurationService().ApplyPrinterConfiguration(printer, db, null, false), timingOptions: InstallChain.Quick)).PrinterInfo!;
+
+        var result = await _workflow.ExecuteNaps2InstallForPrinterAsync(added);
+
+        Assert.Equal((CreateShortcutWorkflowStatus.Success, 1), (result.Status, result.SuccessCount));
+        Assert.Contains($"<ConnectionUri>{added.EsclBaseUri}</ConnectionUri>", File.ReadAllText(Path.Combine(Folder, "Naps2", "data", "profiles.xml")));
+        Assert.StartsWith("http://127.0.0.21", added.EsclBaseUri);
     }
 }

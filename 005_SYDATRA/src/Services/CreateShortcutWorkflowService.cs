@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using AlroDor.Core.Models;
+using AlroDor.Core.Services;
 using SYDATRA.Models;
 using SYDATRA.Services.Abstractions;
 
@@ -24,16 +25,19 @@ namespace SYDATRA.Services
         private readonly PowerShellService _powerShellService;
         private readonly HttpClient _httpClient;
         private readonly AuthenticationService _authService;
+        private readonly WsdDiscoveryService _wsdDiscoveryService;
         private readonly string _folder;
 
         /// <summary>
         /// desktopPath is the user's desktop, as Naps2ProfileScannerCollector takes it.
+        /// wsdDiscoveryService makes the eSCL probe for a printer that has no base URI yet.
         /// </summary>
-        public CreateShortcutWorkflowService(PowerShellService powerShellService, HttpClient httpClient, AuthenticationService authService, string desktopPath)
+        public CreateShortcutWorkflowService(PowerShellService powerShellService, HttpClient httpClient, AuthenticationService authService, WsdDiscoveryService wsdDiscoveryService, string desktopPath)
         {
             _powerShellService = powerShellService;
             _httpClient = httpClient;
             _authService = authService;
+            _wsdDiscoveryService = wsdDiscoveryService;
             _folder = Path.Combine(desktopPath, FolderName);
         }
 
@@ -122,7 +126,8 @@ namespace SYDATRA.Services
         /// <summary>
         /// The program if missing, then one eSCL profile per printer that scans, replacing the
         /// profile of the same scanner address and keeping the others; a printer without eSCL is
-        /// counted as a failure with its reason.
+        /// counted as a failure with its reason. A printer that supports eSCL but was not scanned
+        /// (added by hand or from a config) gets its base URI from the eSCL probe first.
         /// </summary>
         public async Task<CreateShortcutWorkflowResult> ExecuteNaps2InstallForPrintersAsync(IEnumerable<PrinterInfo> printers, Action<int, string>? progressReporter = null)
         {
@@ -139,6 +144,12 @@ namespace SYDATRA.Services
             var document = File.Exists(ProfilesPath) ? XDocument.Load(ProfilesPath) : new XDocument(new XElement("ArrayOfScanProfile"));
             foreach (var printer in targets)
             {
+                if (printer.SupportsEscl && string.IsNullOrWhiteSpace(printer.EsclBaseUri))
+                {
+                    var probed = await _wsdDiscoveryService.GetMetadataAsync(printer.IP, false, printer.Manufacturer, printer.Model);
+                    printer.EsclBaseUri = probed.SupportsEscl ? probed.EsclBaseUri : null;
+                }
+
                 if (!printer.SupportsEscl || string.IsNullOrWhiteSpace(printer.EsclBaseUri))
                 {
                     result.FailureCount++;
