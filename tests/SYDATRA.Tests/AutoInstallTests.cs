@@ -111,6 +111,23 @@ public class AutoInstallTests : IClassFixture<ServerStandInFixture>
     }
 
     [Fact]
+    public async Task FullAuto_ConfigAskingForNaps2MarksItsPrintersThatScan()
+    {
+        PrintSystemStandIn.Reset();
+        var setup = new Setup(_server);
+        var configs = new List<SimplePrinterConfig>
+        {
+            new() { Ip = Hp, Manufacturer = "HP", Model = HpModel, Common = new() { InstallScanner = true }, A4 = new() { Black = true, BlackSimplex = true } },
+            new() { Ip = Epson, Manufacturer = "EPSON", Model = "WF-M5299 Series", Common = new(), A4 = new() { Black = true, BlackSimplex = true } }
+        };
+        IReadOnlyList<PrinterInfo> prepared = [];
+
+        await setup.FullAuto.ExecuteAsync(configs, (_, _) => { }, setup.Apply, (_, _) => { }, printers => prepared = printers, InstallChain.Quick, installNaps2Requested: true);
+
+        Assert.Equal(new[] { (Hp, true), (Epson, false) }, prepared.Select(p => (p.IP, p.InstallNaps2)));
+    }
+
+    [Fact]
     public async Task Refusal_ChangedPcMissingAuthOrBrokenFileInstallsNothing()
     {
         PrintSystemStandIn.Reset();

@@ -27,7 +27,8 @@ namespace SYDATRA.Services
             Action<PrinterInfo, DbDriverSearchResult?, SimplePrinterConfig> applyPrinterConfiguration,
             Action<int, int> currentTargetReporter,
             Action<IReadOnlyList<PrinterInfo>>? preparedPrintersReporter = null,
-            PrinterSearchTimingOptions? timingOptions = null)
+            PrinterSearchTimingOptions? timingOptions = null,
+            bool installNaps2Requested = false)
         {
             var result = new FullAutoInstallResult();
             var validation = await _preparationService.PrepareValidatedPrintersAsync(
@@ -35,6 +36,7 @@ namespace SYDATRA.Services
                 SydatraManagedPortHelper.ExtractIpAddress,
                 (ip, message) => progressReporter(null, $"{ip}: {message}"),
                 applyPrinterConfiguration,
+                installNaps2Requested: installNaps2Requested,
                 timingOptions: timingOptions);
             foreach (var mismatch in validation.Mismatches)
             {

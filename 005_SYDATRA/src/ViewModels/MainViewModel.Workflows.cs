@@ -731,15 +731,16 @@ namespace SYDATRA.ViewModels
 
         private async Task RunFullAutoInstallAsync(SimpleAutoInstallConfig config)
         {
-            _loadedConfigInstallNaps2Requested = config.InstallNaps2;
-            await RunConfigInstallAsync("자동 설치", config.Printers);
+            await RunConfigInstallAsync("자동 설치", config.Printers, config.InstallNaps2);
         }
 
         /// <summary>
-        /// Installs configs at once (full auto-install, cloud restore) through the install chain.
+        /// Installs configs at once (full auto-install, cloud restore) through the install chain,
+        /// then, when the config asked for NAPS2, the NAPS2 profiles of its printers that scan.
         /// </summary>
-        private async Task RunConfigInstallAsync(string name, List<SimplePrinterConfig> configs)
+        private async Task RunConfigInstallAsync(string name, List<SimplePrinterConfig> configs, bool installNaps2Requested = false)
         {
+            IReadOnlyList<PrinterInfo> prepared = Array.Empty<PrinterInfo>();
             IsAutomatedInstallPresentationVisible = true;
             AutomatedInstallModeDisplay = name;
             _pendingProgressHideCts?.Cancel();
@@ -752,7 +753,15 @@ namespace SYDATRA.ViewModels
                 {
                     AutomatedInstallTargetDisplay = $"{current}/{total}";
                     UpdateOverallProgress(total == 0 ? 0 : (current - 1) * 100 / total, name, current, total);
-                }));
+                }),
+                printers => prepared = printers,
+                installNaps2Requested: installNaps2Requested);
+            var naps2Printers = prepared.Where(p => p.InstallNaps2).ToList();
+            if (naps2Printers.Count > 0)
+            {
+                RememberNaps2Result(await _createShortcutWorkflowService.ExecuteNaps2InstallForPrintersAsync(naps2Printers, (percent, message) => OnUi(() => UpdateProgress(percent, message))));
+            }
+
             _lastFullAutoInstallResult = result;
             _lastInstallSuccessCount = result.PrinterSuccessCount;
             _lastInstallFailCount = result.Failures.Count;

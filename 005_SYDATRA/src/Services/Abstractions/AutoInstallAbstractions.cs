@@ -48,7 +48,8 @@ namespace SYDATRA.Services.Abstractions
     {
         /// <summary>
         /// progressReporter takes a null percent for steps with no known progress;
-        /// currentTargetReporter gets the current index and the total.
+        /// currentTargetReporter gets the current index and the total. installNaps2Requested
+        /// marks the prepared printers that install a scanner for NAPS2.
         /// </summary>
         Task<FullAutoInstallResult> ExecuteAsync(
             List<SimplePrinterConfig> printerConfigs,
@@ -56,7 +57,8 @@ namespace SYDATRA.Services.Abstractions
             Action<PrinterInfo, DbDriverSearchResult?, SimplePrinterConfig> applyPrinterConfiguration,
             Action<int, int> currentTargetReporter,
             Action<IReadOnlyList<PrinterInfo>>? preparedPrintersReporter = null,
-            PrinterSearchTimingOptions? timingOptions = null);
+            PrinterSearchTimingOptions? timingOptions = null,
+            bool installNaps2Requested = false);
     }
 
     public interface IDirectPrinterInstallService
