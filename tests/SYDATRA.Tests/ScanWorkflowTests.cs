@@ -176,8 +176,9 @@ public class ScanWorkflowRangeTests : IClassFixture<ServerStandInFixture>
     [Fact]
     public async Task DetailedScan_OfMoreSilentSnmpAddressesThanPoolThreadsFindsTheWsdPrinter()
     {
-        // None answers SNMP on "public"; 127.0.0.72 answers WSD.
-        var silent = Enumerable.Range(73, 9).Select(last => $$$"""{"name":"p{{{last}}}","address":"127.0.0.{{{last}}}","community":"private"}""");
+        // None answers SNMP on "public"; 127.0.0.72 answers WSD. The pool gets fewer threads than probes.
+        var poolThreads = Math.Max(8, Environment.ProcessorCount);
+        var silent = Enumerable.Range(73, poolThreads + 1).Select(last => $$$"""{"name":"p{{{last}}}","address":"127.0.0.{{{last}}}","community":"private"}""");
         using var host = StartCustom($$$"""
             {"devices":[{"name":"D330","address":"127.0.0.72","community":"private","wsd":{"uuid":"0f8e1d2c-0000-4000-8000-000000000072","manufacturer":"Sindoh","model":"D330"}},{{{string.Join(",", silent)}}}]}
             """);
@@ -187,10 +188,10 @@ public class ScanWorkflowRangeTests : IClassFixture<ServerStandInFixture>
             new PrinterEnrichmentService(new DriverSearchService(_server.CreateClient()), new IppPrinterService(), new WsdDiscoveryService(), (_, _) => { }));
         ThreadPool.GetMinThreads(out var minWorkers, out var ports);
         ThreadPool.GetMaxThreads(out var maxWorkers, out var maxPorts);
-        Assert.True(ThreadPool.SetMinThreads(Environment.ProcessorCount, ports) && ThreadPool.SetMaxThreads(8, maxPorts));
+        Assert.True(ThreadPool.SetMinThreads(Environment.ProcessorCount, ports) && ThreadPool.SetMaxThreads(poolThreads, maxPorts));
         try
         {
-            var scan = workflow.ScanAndEnrichAsync(new ScanWorkflowContext { TargetText = "127.0.0.72-81", TimeoutSecondsText = "1", PrinterFound = p => { lock (printers) printers.Add(p); } });
+            var scan = workflow.ScanAndEnrichAsync(new ScanWorkflowContext { TargetText = $"127.0.0.72-{73 + poolThreads}", TimeoutSecondsText = "1", PrinterFound = p => { lock (printers) printers.Add(p); } });
             // Probes that block pool threads stall the capped pool: the cap is lifted then, and the test fails.
             new Thread(() => stalled = !SpinWait.SpinUntil(() => scan.IsCompleted, TimeSpan.FromSeconds(30)) && ThreadPool.SetMaxThreads(maxWorkers, maxPorts)).Start();
             await scan;
