@@ -30,7 +30,8 @@ namespace SYDATRA.Services
 
         /// <summary>
         /// A selected printer installed on this PC is exported as collected there, under its listed
-        /// maker and model; any other with the options chosen for it. The auth record is taken from the PC's state now.
+        /// maker and model; any other with the options chosen for it. The auth record is taken
+        /// from the PC's state now.
         /// </summary>
         public async Task<ExportConfigWorkflowResult> ExecuteAsync(
             IEnumerable<PrinterInfo> selectedPrinters,

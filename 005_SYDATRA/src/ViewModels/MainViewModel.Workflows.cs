@@ -473,12 +473,7 @@ namespace SYDATRA.ViewModels
 
             _lastInstallSuccessCount = result.PrinterSuccessCount;
             _lastInstallFailCount = result.FailedItems.Count;
-            var naps2Printers = printers.Where(p => p.InstallNaps2 || (_loadedConfigInstallNaps2Requested && p.InstallScanner)).ToList();
-            if (naps2Printers.Count > 0)
-            {
-                RememberNaps2Result(await _createShortcutWorkflowService.ExecuteNaps2InstallForPrintersAsync(naps2Printers, (percent, message) => OnUi(() => UpdateProgress(percent, message))));
-            }
-
+            await SetUpNaps2ProfilesAsync(printers.Where(p => p.InstallNaps2 || (_loadedConfigInstallNaps2Requested && p.InstallScanner)).ToList());
             CompleteOverallProgress("프린터 설치 완료");
             StatusMessage = $"설치 완료: 성공 {_lastInstallSuccessCount}개, 실패 {_lastInstallFailCount}개";
         }
@@ -645,6 +640,17 @@ namespace SYDATRA.ViewModels
             });
         }
 
+        /// <summary>
+        /// After an install: the NAPS2 profiles of the installed printers that asked for them.
+        /// </summary>
+        private async Task SetUpNaps2ProfilesAsync(List<PrinterInfo> naps2Printers)
+        {
+            if (naps2Printers.Count > 0)
+            {
+                RememberNaps2Result(await _createShortcutWorkflowService.ExecuteNaps2InstallForPrintersAsync(naps2Printers, (percent, message) => OnUi(() => UpdateProgress(percent, message))));
+            }
+        }
+
         private void RememberNaps2Result(CreateShortcutWorkflowResult result)
         {
             _lastNaps2TargetPrinterCount = result.TargetPrinterCount;
@@ -756,12 +762,7 @@ namespace SYDATRA.ViewModels
                 }),
                 printers => prepared = printers,
                 installNaps2Requested: installNaps2Requested);
-            var naps2Printers = prepared.Where(p => p.InstallNaps2).ToList();
-            if (naps2Printers.Count > 0)
-            {
-                RememberNaps2Result(await _createShortcutWorkflowService.ExecuteNaps2InstallForPrintersAsync(naps2Printers, (percent, message) => OnUi(() => UpdateProgress(percent, message))));
-            }
-
+            await SetUpNaps2ProfilesAsync(prepared.Where(p => p.InstallNaps2).ToList());
             _lastFullAutoInstallResult = result;
             _lastInstallSuccessCount = result.PrinterSuccessCount;
             _lastInstallFailCount = result.Failures.Count;
