@@ -59,7 +59,7 @@ public class DriverSearchService : IDriverCatalogClient
         {
             // 클라이언트는 단순히 서버 응답의 RegistryConfigs를 사용하기만 하면 됨
             var requestUri = $"/api/v2/DriverApi/search?manufacturer={Uri.EscapeDataString(manufacturer)}&model={Uri.EscapeDataString(model)}";
-            var response = await _httpClient.GetAsync(requestUri, cancellationToken);
+            using var response = await _httpClient.GetAsync(requestUri, cancellationToken);
             
             // HTTP errors and undecodable bodies return a failure result instead of null, so
             // callers can tell "server unreachable" apart from "no driver found".
@@ -132,6 +132,7 @@ public class DriverSearchService : IDriverCatalogClient
                     CompatibleTargetModel = dto.CompatibleTargetModel,
                     TargetInfFile = dto.TargetInfFile,
                     TargetInfPath = dto.TargetInfPath,
+                    ArchiveSha256 = dto.ArchiveSha256,
                     ScannerHardwareId = dto.ScannerHardwareId,
                     RegistryConfigs = dto.RegistryConfigs,
                     ExecutablePolicies = dto.ExecutablePolicies ?? new(),

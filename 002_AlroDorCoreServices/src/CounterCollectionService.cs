@@ -74,9 +74,12 @@ namespace AlroDor.Core.Services
                 // CollectWithFormula does not skip this step.
                 CollectToner(printer, endpoint, community, counterData);
 
-                // Reaching this line means no exception escaped, although individual OID reads may
-                // have failed and been recorded.
-                counterData.IsReachable = true;
+                // Individual OID reads that failed were caught and recorded, so the printer counts
+                // as reachable only when some read got an answer: a counter reading without a
+                // request error, or a toner level.
+                counterData.IsReachable = counterData.OidVerificationData?.Any(v => v.Error == null || v.RawValue != string.Empty) == true
+                    || counterData.BlackTonerLevel != null || counterData.CyanTonerLevel != null
+                    || counterData.MagentaTonerLevel != null || counterData.YellowTonerLevel != null;
                 // The result counts as successful if either a page total was computed or a black
                 // toner level was read. This overwrites any false set during counter collection.
                 counterData.IsSuccess = counterData.TotalPrintCount > 0

@@ -86,7 +86,8 @@ public class CalculatorTests
         Assert.Equal(30, new DirectCalculationStrategy().CalculateCounter(empty));
         Assert.Null(new ConsumptionBasedCalculationStrategy().CalculateToner(new() { ["BlackTonerLevel"] = -1 }));
         Assert.Null(new RemainCapacityBasedCalculationStrategy().CalculateToner(new() { ["BlackTonerLevel"] = 40 }));
-        Assert.Equal(120, new PrinterDataCalculationEngine().Calculate(5, new() { ["A"] = 100, ["B"] = 20 }, "OID_A + OID_B").TotalPrintCount);
+        Assert.Equal(120, new PrinterDataCalculationEngine().Calculate(5, new() { ["A"] = 100, ["AB"] = 20 }, "OID_A + OID_AB").TotalPrintCount);
+        Assert.Null(new CustomFormulaCalculationStrategy(tonerFormula: "OID_A +").CalculateToner(new() { ["A"] = 40 })); // fails to parse
     }
 
     [Fact]
@@ -104,6 +105,8 @@ public class CalculatorTests
         var ratio = new PrinterDataCalculationEngine().CalculateToner(info, values);
         info.CalculationMethodId = 0;
         var direct = new PrinterDataCalculationEngine().CalculateToner(info, values);
+        info.CalculationMethodId = 8;
+        var used = new PrinterDataCalculationEngine().CalculateToner(info, values);
 
         Assert.Equal(25, ratio.BlackTonerLevel);
         Assert.Null(ratio.CyanTonerLevel); // no max OID
@@ -111,5 +114,6 @@ public class CalculatorTests
         Assert.Null(ratio.YellowTonerLevel);
         Assert.Null(direct.BlackTonerLevel); // 150 is outside 0..100
         Assert.Equal(20, direct.CyanTonerLevel);
+        Assert.Equal(75, used.BlackTonerLevel); // 150 of 600 used
     }
 }

@@ -61,8 +61,9 @@ public class PrinterValidationTests : IClassFixture<ServerStandInFixture>
     public async Task ValidateDevice_WithoutASearchServiceSkipsTheDevice()
     {
         var skipped = await new PrinterValidationService().ValidatePrinterDeviceAsync(new PrinterInfo(Silent), null);
+        var callerSkipped = await Validation().ValidatePrinterDeviceAsync(new PrinterInfo(Silent), null, skipDeviceValidation: true);
 
-        Assert.True(skipped.Success);
+        Assert.True(skipped.Success && callerSkipped.Success);
         Assert.Null(skipped.DriverSearchResult);
         Assert.StartsWith("DEBUG", skipped.ValidatedPrinter!.StatusMessage);
     }
@@ -113,7 +114,7 @@ public class PrinterValidationTests : IClassFixture<ServerStandInFixture>
         Assert.True(printer.A4Options.MonoDuplex && printer.A4Options.MonoRearTray && printer.A4Options.InstallColor && printer.A4Options.ColorHighQuality);
         Assert.Equal((DefaultOption.Duplex, DefaultOption.None), (printer.A4Options.ColorDefault, printer.A4Options.MonoDefault));
         Assert.Equal((DefaultOption.Simplex, true), (printer.A3Options.MonoDefault, printer.ForceShowA3Options));
-        Assert.True(printer.IsDefaultPrinter);
+        Assert.True(printer.IsDefaultPrinter && printer.MonitoringProgramInstallRequested); // not disabled in the config
         Assert.Equal(2, printer.DriverInstallProfiles.Count);
     }
 

@@ -206,16 +206,23 @@ public class SnmpTests
     }
 
     [Fact]
-    public async Task CollectCounters_WithoutFormulaOrMappings_Fails()
+    public async Task CollectCounters_WithoutFormulaMappingsOrAnswer_Fails()
     {
         var service = new CounterCollectionService();
 
         var noMappings = await service.CollectCountersAsync(new Printer { IpAddress = Hp });
         var noFormula = await service.CollectCountersAsync(new Printer { IpAddress = Hp, OidMappings = [new() { Oid = "1.3.6.1.2.1.1.5.0" }] });
+        var switchedOff = await service.CollectCountersAsync(new Printer
+        {
+            IpAddress = Silent,
+            CounterFormula = """{"blackItems":[{"oidFunctionId":1}]}""",
+            OidMappings = [new() { OidFunctionId = 1, Oid = "1.3.6.1.2.1.43.10.2.1.4.1.1" }]
+        });
 
         Assert.Equal("OID 매핑이 구성되어 있지 않습니다.", noMappings.ErrorMessage);
         Assert.False(noFormula.IsSuccess);
         Assert.StartsWith("CounterFormula가 설정되지 않았습니다", noFormula.ErrorMessage);
+        Assert.False(switchedOff.IsReachable || switchedOff.IsSuccess); // every read timed out
     }
 
     [Fact]

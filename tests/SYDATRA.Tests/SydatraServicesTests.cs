@@ -160,6 +160,8 @@ public class SydatraServicesTests
         Assert.False(hp.SupportsRearTray);
         var epson = printers[1];
         Assert.True(epson.SupportsRearTray);
+        Assert.Equal(new[] { "AutoSelect", "RearFeed (DisplayName=\"후면 급지\")" }, epson.AvailableInputBins); // capabilities after the list
+        Assert.Equal(new[] { "ISOA4" }, epson.AvailablePageSizes);
         Assert.False(epson.SupportsManualFeed || epson.SupportsColor);
         Assert.Equal(new[] { "Portrait", "Landscape" }, hp.AvailableOrientations);
         Assert.Empty(epson.AvailableOrientations); // a header closes the previous printer's list
@@ -171,6 +173,7 @@ public class SydatraServicesTests
         Assert.Contains("RearFeed - 후면 급지 [후면트레이]", report);
         Assert.Contains("양면: O | 수동급지: X | 후면트레이: O", report);
         Assert.Contains("후면 트레이 지원: 1대", report);
+        Assert.Equal(new[] { "감지 안됨", "감지됨" }, System.Text.RegularExpressions.Regex.Matches(report, ">> 후면 트레이 (감지됨|감지 안됨)").Select(m => m.Groups[1].Value)); // HP feeds by hand only
         Assert.EndsWith("원본" + Environment.NewLine, report);
         Assert.Throws<FileNotFoundException>(() => PrintTicketFileParser.ParseFile("missing.log"));
     }

@@ -233,9 +233,8 @@ namespace SYDATRA.Services
                 // Detect manual feed tray (rear, manual, bypass, MP tray, etc.)
                 if (mediaSource.Any())
                 {
-                    // Any single matching source is enough. A printer that lists "tray-2" is
-                    // therefore reported as having manual feed, even without a rear or bypass
-                    // slot.
+                    // Any single matching source is enough; ordinary cassettes such as "tray-2"
+                    // or a large-capacity feeder do not count.
                     capabilities.SupportsManualFeed = mediaSource.Any(s => 
                     {
                         // Exact standard names are rejected before the substring tests, so "auto"
@@ -254,11 +253,7 @@ namespace SYDATRA.Services
                                sLower.Contains("mptray") || 
                                sLower.Contains("multipurpose") ||
                                sLower.Contains("top") || // Top bypass tray for HP LaserJet
-                               sLower.Contains("envelope") ||
-                               sLower.Contains("large") ||
-                               sLower.Contains("tray-2") || // Low Tray for HP LaserJet
-                               sLower.Contains("tray-3") || // Tray 3
-                               sLower.Contains("tray-4"); // Tray 4/Bottom Tray
+                               sLower.Contains("envelope");
                     });
                 }
 

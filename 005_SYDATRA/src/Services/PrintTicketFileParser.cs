@@ -83,10 +83,11 @@ namespace SYDATRA.Services
             }
 
             /// <summary>
-            /// 후면 트레이 지원 여부 (Rear, SheetFeeder, 후면 용지함)
+            /// 후면 트레이 지원 여부 (Rear, Back, SheetFeeder, 후면 용지함)
             /// </summary>
             public bool SupportsRearTray => AvailableInputBins.Any(b =>
                 b.Contains("Rear", StringComparison.OrdinalIgnoreCase) ||
+                b.Contains("Back", StringComparison.OrdinalIgnoreCase) ||
                 b.Contains("SheetFeeder", StringComparison.OrdinalIgnoreCase) ||
                 b.Contains("후면", StringComparison.OrdinalIgnoreCase));
         }
@@ -199,9 +200,9 @@ namespace SYDATRA.Services
                     if (line.Contains("지원 가능한 기능 (PrintCapabilities API)"))
                     {
                         // The capabilities block is read ahead without moving i. The main loop
-                        // then walks over the same lines again, so the section state must not be
-                        // in an option list there.
+                        // then walks over the same lines again, so the option list ends here.
                         ParseCapabilitiesSection(lines, i, currentPrinter);
+                        inOptionsList = false;
                         continue;
                     }
 
@@ -507,9 +508,9 @@ namespace SYDATRA.Services
                     }
                     
                     builder.AppendLine();
-                    // This verdict comes from SupportsManualFeed, meaning whether any bin name
-                    // contains "Manual". It does not use the per-bin rear flags computed above.
-                    if (printer.SupportsManualFeed)
+                    // This verdict comes from SupportsRearTray, the same bin names as the rear
+                    // flags above.
+                    if (printer.SupportsRearTray)
                     {
                         builder.AppendLine($"  >> 후면 트레이 감지됨");
                     }
@@ -580,9 +581,10 @@ namespace SYDATRA.Services
                     builder.AppendLine($"    용지함 옵션 ({printer.AvailableInputBins.Count}개):");
                     foreach (var bin in printer.AvailableInputBins)
                     {
-                        // This per-printer listing checks Rear, SheetFeeder, AutoSheetFeeder and
-                        // 후면. SheetFeeder already covers AutoSheetFeeder.
+                        // This per-printer listing checks Rear, Back, SheetFeeder, AutoSheetFeeder
+                        // and 후면. SheetFeeder already covers AutoSheetFeeder.
                         var isRearTray = bin.Contains("Rear", StringComparison.OrdinalIgnoreCase) || 
+                                       bin.Contains("Back", StringComparison.OrdinalIgnoreCase) ||
                                        bin.Contains("AutoSheetFeeder", StringComparison.OrdinalIgnoreCase) ||
                                        bin.Contains("SheetFeeder", StringComparison.OrdinalIgnoreCase) ||
                                        bin.Contains("후면", StringComparison.OrdinalIgnoreCase);

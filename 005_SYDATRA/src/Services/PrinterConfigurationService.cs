@@ -101,7 +101,7 @@ public class PrinterConfigurationService : IPrinterConfigurationService
                 }
                 printer.InstallScanner = config.Common.InstallScanner;
                 printer.InstallFax = config.Common.InstallFax;
-                printer.MonitoringProgramInstallRequested = config.Common.DisableMonitoringProgram;
+                printer.MonitoringProgramInstallRequested = !config.Common.DisableMonitoringProgram;
                 // Naps2Profile can only be true when the scanner is installed. If the saved
                 // profile flag is null, it follows InstallScanner.
                 printer.Naps2Profile = printer.InstallScanner

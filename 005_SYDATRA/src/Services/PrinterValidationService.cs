@@ -207,9 +207,10 @@ namespace SYDATRA.Services
                     config);
             }
 
-            // The skip flag is checked after the IP parse, so a malformed address still fails even
-            // in this mode; the printer is then reported as validated with no driver result.
-            if (_skipDeviceValidationInDebug)
+            // The skip flags (the service's or the caller's) are checked after the IP parse, so a
+            // malformed address still fails even in this mode; the printer is then reported as
+            // validated with no driver result.
+            if (_skipDeviceValidationInDebug || skipDeviceValidation)
             {
                 printer.StatusMessage = "DEBUG 모드: 실장치 검증 생략";
                 return PrinterDeviceValidationResult.CreateSuccess(

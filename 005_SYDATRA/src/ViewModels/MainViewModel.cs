@@ -372,8 +372,8 @@ namespace SYDATRA.ViewModels
         /// <summary>
         /// Changing the site starts a department reload without awaiting it. Setting the same site
         /// again does not reload, because SetProperty returns false when the value is unchanged.
-        /// Quick successive changes can start overlapping reloads, and whichever finishes last
-        /// fills Departments.
+        /// Quick successive changes can start overlapping reloads; only the one for the site still
+        /// selected fills Departments.
         /// </summary>
         public SiteItem SelectedSite
         {
@@ -696,7 +696,13 @@ namespace SYDATRA.ViewModels
                 return;
             }
 
-            var deptList = await _backupService.GetDepartmentsAsync(SelectedSite.Id);
+            var site = SelectedSite;
+            var deptList = await _backupService.GetDepartmentsAsync(site.Id);
+            // A site chosen meanwhile has its own fetch; this older answer is dropped.
+            if (!ReferenceEquals(site, SelectedSite))
+            {
+                return;
+            }
 
             Application.Current.Dispatcher.Invoke(() =>
             {

@@ -21,7 +21,7 @@ namespace AlroDor.Core.Models
         MaxAndUsed = 2,
         
         /// <summary>현재값만 - 현재값을 그대로 사용</summary>
-        CurrentOnly = 2,
+        CurrentOnly = 9,
         
         /// <summary>카트리지 용량 기반 - cc나 ml 단위로 계산</summary>
         CapacityBased = 3,

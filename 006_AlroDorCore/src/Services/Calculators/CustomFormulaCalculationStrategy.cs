@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Data;
 
@@ -32,7 +33,7 @@ namespace AlroDor.Core.Services.Calculators
                 return bwCount + colorCount;
             }
 
-            return EvaluateFormula(_counterFormula, rawData);
+            return EvaluateFormula(_counterFormula, rawData) ?? 0;
         }
 
         public int? CalculateToner(Dictionary<string, int?> rawData)
@@ -40,22 +41,21 @@ namespace AlroDor.Core.Services.Calculators
             if (string.IsNullOrWhiteSpace(_tonerFormula))
                 return null;
 
-            int result = EvaluateFormula(_tonerFormula, rawData);
-            // Results outside 0..100 become null, so a bad formula shows no toner level rather
-            // than a wrong one.
+            int? result = EvaluateFormula(_tonerFormula, rawData);
+            // A formula that fails and results outside 0..100 become null, so a bad formula shows
+            // no toner level rather than a wrong one.
             return (result >= 0 && result <= 100) ? result : null;
         }
 
-        private int EvaluateFormula(string formula, Dictionary<string, int?> rawData)
+        private int? EvaluateFormula(string formula, Dictionary<string, int?> rawData)
         {
             try
             {
                 // OID 변수를 실제 값으로 치환
                 string expression = formula;
-                // Replacement runs in dictionary order and matches case-insensitively, so OID_A
-                // also matches inside OID_AB; for A=5, "OID_AB" becomes "5B" unless AB is replaced
-                // first.
-                foreach (var kvp in rawData)
+                // Replacement matches case-insensitively and runs longest key first, so OID_A
+                // never matches inside OID_AB before AB is replaced.
+                foreach (var kvp in rawData.OrderByDescending(pair => pair.Key.Length))
                 {
                     string placeholder = $"OID_{kvp.Key}";
                     int value = kvp.Value ?? 0;
@@ -71,9 +71,9 @@ namespace AlroDor.Core.Services.Calculators
             }
             catch
             {
-                // Any parse, evaluation or conversion failure gives 0, which for a counter is
-                // indistinguishable from a real zero.
-                return 0;
+                // Any parse, evaluation or conversion failure gives null; the counter reads it
+                // as 0, indistinguishable from a real zero.
+                return null;
             }
         }
     }

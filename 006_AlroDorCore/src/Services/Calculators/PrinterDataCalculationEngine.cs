@@ -164,7 +164,7 @@ namespace AlroDor.Core.Services.Calculators
                 5 => Math.Min(Math.Max(level.Value / 10, 0), 100),   // 10분율
                 6 => Math.Min(Math.Max(100 - level.Value, 0), 100),  // Reverse %
                 7 => max.HasValue && max.Value > 0 ? (int)Math.Round(level.Value * 100.0 / max.Value) : null,  // 최대값-현재값 (백분율)
-                8 => max.HasValue && max.Value > 0 ? (int)Math.Round(level.Value * 100.0 / max.Value) : null,  // 최대값-사용값 (백분율)
+                8 => max.HasValue && max.Value > 0 ? (int)Math.Round((max.Value - level.Value) * 100.0 / max.Value) : null,  // 최대값-사용값 (백분율)
                 _ => null
             };
         }
