@@ -83,13 +83,18 @@ namespace SYDATRA.Services
             }
 
             /// <summary>
-            /// 후면 트레이 지원 여부 (Rear, Back, SheetFeeder, 후면 용지함)
+            /// 후면 트레이 지원 여부
             /// </summary>
-            public bool SupportsRearTray => AvailableInputBins.Any(b =>
-                b.Contains("Rear", StringComparison.OrdinalIgnoreCase) ||
-                b.Contains("Back", StringComparison.OrdinalIgnoreCase) ||
-                b.Contains("SheetFeeder", StringComparison.OrdinalIgnoreCase) ||
-                b.Contains("후면", StringComparison.OrdinalIgnoreCase));
+            public bool SupportsRearTray => AvailableInputBins.Any(IsRearTrayBin);
+
+            /// <summary>
+            /// 후면 트레이 용지함 (Rear, Back, SheetFeeder, 후면); SheetFeeder covers AutoSheetFeeder.
+            /// </summary>
+            public static bool IsRearTrayBin(string bin) =>
+                bin.Contains("Rear", StringComparison.OrdinalIgnoreCase) ||
+                bin.Contains("Back", StringComparison.OrdinalIgnoreCase) ||
+                bin.Contains("SheetFeeder", StringComparison.OrdinalIgnoreCase) ||
+                bin.Contains("후면", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -484,11 +489,7 @@ namespace SYDATRA.Services
                         var translatedName = TranslateInputBin(simpleName);
                         
                         // 후면 트레이 감지
-                        var isRearTray = bin.Contains("Rear", StringComparison.OrdinalIgnoreCase) || 
-                                       bin.Contains("Back", StringComparison.OrdinalIgnoreCase) ||
-                                       bin.Contains("AutoSheetFeeder", StringComparison.OrdinalIgnoreCase) ||
-                                       bin.Contains("SheetFeeder", StringComparison.OrdinalIgnoreCase) ||
-                                       bin.Contains("후면", StringComparison.OrdinalIgnoreCase);
+                        var isRearTray = ParsedPrinterOptions.IsRearTrayBin(bin);
                         var rearMark = isRearTray ? " [후면트레이]" : "";
                         
                         // A DisplayName from the log comes first, then the built-in Korean
@@ -508,8 +509,8 @@ namespace SYDATRA.Services
                     }
                     
                     builder.AppendLine();
-                    // This verdict comes from SupportsRearTray, the same bin names as the rear
-                    // flags above.
+                    // This verdict comes from SupportsRearTray, the same rule as the rear flags
+                    // above.
                     if (printer.SupportsRearTray)
                     {
                         builder.AppendLine($"  >> 후면 트레이 감지됨");
@@ -581,13 +582,8 @@ namespace SYDATRA.Services
                     builder.AppendLine($"    용지함 옵션 ({printer.AvailableInputBins.Count}개):");
                     foreach (var bin in printer.AvailableInputBins)
                     {
-                        // This per-printer listing checks Rear, Back, SheetFeeder, AutoSheetFeeder
-                        // and 후면. SheetFeeder already covers AutoSheetFeeder.
-                        var isRearTray = bin.Contains("Rear", StringComparison.OrdinalIgnoreCase) || 
-                                       bin.Contains("Back", StringComparison.OrdinalIgnoreCase) ||
-                                       bin.Contains("AutoSheetFeeder", StringComparison.OrdinalIgnoreCase) ||
-                                       bin.Contains("SheetFeeder", StringComparison.OrdinalIgnoreCase) ||
-                                       bin.Contains("후면", StringComparison.OrdinalIgnoreCase);
+                        // The same rear-tray rule as the detailed listing and SupportsRearTray.
+                        var isRearTray = ParsedPrinterOptions.IsRearTrayBin(bin);
                         var marker = isRearTray ? " <- 후면트레이 감지!" : "";
                         builder.AppendLine($"      - {bin}{marker}");
                     }
