@@ -65,8 +65,7 @@ public class DriverSearchService : IDriverCatalogClient
             // callers can tell "server unreachable" apart from "no driver found".
             if (!response.IsSuccessStatusCode)
             {
-                var failedResult = CreateDriverLookupFailureResult();
-                return failedResult;
+                return CreateDriverLookupFailureResult();
             }
 
             var content = await response.Content.ReadAsStringAsync();
@@ -77,8 +76,7 @@ public class DriverSearchService : IDriverCatalogClient
 
             if (apiResponse == null)
             {
-                var failedResult = CreateDriverLookupFailureResult();
-                return failedResult;
+                return CreateDriverLookupFailureResult();
             }
 
             var hasDrivers = apiResponse.Drivers != null && apiResponse.Drivers.Count > 0;
@@ -211,8 +209,7 @@ public class DriverSearchService : IDriverCatalogClient
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
-            var failedResult = CreateDriverLookupFailureResult();
-            return failedResult;
+            return CreateDriverLookupFailureResult();
         }
         catch (OperationCanceledException)
         {
@@ -220,8 +217,7 @@ public class DriverSearchService : IDriverCatalogClient
         }
         catch (Exception)
         {
-            var failedResult = CreateDriverLookupFailureResult();
-            return failedResult;
+            return CreateDriverLookupFailureResult();
         }
     }
 
