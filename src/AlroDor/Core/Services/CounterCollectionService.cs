@@ -95,7 +95,7 @@ namespace AlroDor.Core.Services
         }
 
         /// <summary>
-        /// Counter 수식을 使用하여 수집 (하드코딩 없음).
+        /// Counter 수식을 사용하여 수집 (하드코딩 없음).
         /// </summary>
         private void CollectWithFormula(Printer printer, IPEndPoint endpoint, OctetString community, PrinterCounterData counterData)
         {

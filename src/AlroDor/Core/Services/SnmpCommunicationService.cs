@@ -417,11 +417,11 @@ namespace AlroDor.Core.Services
                 try
                 {
                     var normalizedWalkOptions = NormalizeWalkOptions(walkOptions);
-                    var walkResult = new OctetString(community);
+                    var communityString = new OctetString(community);
 
                     var variables = normalizedWalkOptions.ExecutionMode == SnmpWalkExecutionMode.Default
-                        ? ExecuteDefaultWalk(version, endpoint, walkResult, startOid, timeout)
-                        : ExecuteDirectWalk(version, endpoint, walkResult, startOid, timeout, normalizedWalkOptions, null);
+                        ? ExecuteDefaultWalk(version, endpoint, communityString, startOid, timeout)
+                        : ExecuteDirectWalk(version, endpoint, communityString, startOid, timeout, normalizedWalkOptions, null);
 
                     foreach (var variable in variables)
                     {
@@ -479,14 +479,14 @@ namespace AlroDor.Core.Services
 
             var endpoint = new IPEndPoint(ipAddr, 161);
             var startOid = new ObjectIdentifier(rootOid);
-            var walkResult = new OctetString(community);
+            var communityString = new OctetString(community);
             var normalizedWalkOptions = NormalizeWalkOptions(walkOptions);
 
             // Unlike WalkAsync, this path has no try/catch, so a timeout or SNMP error reaches the
             // caller's awaited task.
             var variables = normalizedWalkOptions.ExecutionMode == SnmpWalkExecutionMode.Default
-                ? ExecuteDefaultWalk(version, endpoint, walkResult, startOid, timeout)
-                : ExecuteDirectWalk(version, endpoint, walkResult, startOid, timeout, normalizedWalkOptions, countProgress);
+                ? ExecuteDefaultWalk(version, endpoint, communityString, startOid, timeout)
+                : ExecuteDirectWalk(version, endpoint, communityString, startOid, timeout, normalizedWalkOptions, countProgress);
 
             var lastReportedCount = 0;
             // In direct modes the walkers already reported counts while collecting, so this loop
@@ -607,15 +607,13 @@ namespace AlroDor.Core.Services
                         throw;
                     }
 
-                    var currentOidOnTimeout = currentOid;
-                    var diagnosticMessage = $"GETNEXT 중단 - 부분 수집 후 타임아웃, 마지막 성공 OID: {currentOidOnTimeout}, 수집: {variables.Count}";
+                    var diagnosticMessage = $"GETNEXT 중단 - 부분 수집 후 타임아웃, 마지막 성공 OID: {currentOid}, 수집: {variables.Count}";
                     ReportWalkDiagnostic(diagnosticProgress, diagnosticMessage);
                     break;
                 }
                 catch (Exception ex) when (variables.Count > 0)
                 {
-                    var currentOidOnException = currentOid;
-                    var diagnosticMessage = $"GETNEXT 중단 - 부분 수집 후 예외, 마지막 성공 OID: {currentOidOnException}, 수집: {variables.Count}, 예외: {DescribeException(ex)}";
+                    var diagnosticMessage = $"GETNEXT 중단 - 부분 수집 후 예외, 마지막 성공 OID: {currentOid}, 수집: {variables.Count}, 예외: {DescribeException(ex)}";
                     ReportWalkDiagnostic(diagnosticProgress, diagnosticMessage);
                     break;
                 }
@@ -626,8 +624,7 @@ namespace AlroDor.Core.Services
                 }
                 catch (Exception ex) when (variables.Count > 0)
                 {
-                    var currentOidOnPduException = currentOid;
-                    var diagnosticMessage = $"GETNEXT 중단 - PDU 해석 예외, 마지막 성공 OID: {currentOidOnPduException}, 수집: {variables.Count}, 예외: {DescribeException(ex)}";
+                    var diagnosticMessage = $"GETNEXT 중단 - PDU 해석 예외, 마지막 성공 OID: {currentOid}, 수집: {variables.Count}, 예외: {DescribeException(ex)}";
                     ReportWalkDiagnostic(diagnosticProgress, diagnosticMessage);
                     break;
                 }
@@ -717,15 +714,13 @@ namespace AlroDor.Core.Services
                         throw;
                     }
 
-                    var currentOidOnTimeout = currentOid;
-                    var diagnosticMessage = $"GETBULK 중단 - 부분 수집 후 타임아웃, 마지막 성공 OID: {currentOidOnTimeout}, 수집: {variables.Count}";
+                    var diagnosticMessage = $"GETBULK 중단 - 부분 수집 후 타임아웃, 마지막 성공 OID: {currentOid}, 수집: {variables.Count}";
                     ReportWalkDiagnostic(diagnosticProgress, diagnosticMessage);
                     break;
                 }
                 catch (Exception ex) when (variables.Count > 0)
                 {
-                    var currentOidOnException = currentOid;
-                    var diagnosticMessage = $"GETBULK 중단 - 부분 수집 후 예외, 마지막 성공 OID: {currentOidOnException}, 수집: {variables.Count}, 예외: {DescribeException(ex)}";
+                    var diagnosticMessage = $"GETBULK 중단 - 부분 수집 후 예외, 마지막 성공 OID: {currentOid}, 수집: {variables.Count}, 예외: {DescribeException(ex)}";
                     ReportWalkDiagnostic(diagnosticProgress, diagnosticMessage);
                     break;
                 }
@@ -736,8 +731,7 @@ namespace AlroDor.Core.Services
                 }
                 catch (Exception ex) when (variables.Count > 0)
                 {
-                    var currentOidOnPduException = currentOid;
-                    var diagnosticMessage = $"GETBULK 중단 - PDU 해석 예외, 마지막 성공 OID: {currentOidOnPduException}, 수집: {variables.Count}, 예외: {DescribeException(ex)}";
+                    var diagnosticMessage = $"GETBULK 중단 - PDU 해석 예외, 마지막 성공 OID: {currentOid}, 수집: {variables.Count}, 예외: {DescribeException(ex)}";
                     ReportWalkDiagnostic(diagnosticProgress, diagnosticMessage);
                     break;
                 }
@@ -760,7 +754,7 @@ namespace AlroDor.Core.Services
                     break;
                 }
 
-                var addedVariableCount = false;
+                var addedAnyVariable = false;
                 foreach (var variable in pdu.Variables)
                 {
                     if (ShouldStopDirectWalk(startOid, currentOid, variable))
@@ -771,7 +765,7 @@ namespace AlroDor.Core.Services
 
                     variables.Add(variable);
                     currentOid = variable.Id;
-                    addedVariableCount = true;
+                    addedAnyVariable = true;
                     ReportDirectWalkCount(countProgress, variables.Count);
 
                     // This cap is also checked inside the varbind loop, so one bulk response
@@ -785,7 +779,7 @@ namespace AlroDor.Core.Services
 
                 // If the first varbind of a response already fails the stop test, nothing was
                 // added and the walk ends rather than resending the same request.
-                if (!addedVariableCount)
+                if (!addedAnyVariable)
                 {
                     break;
                 }
@@ -884,7 +878,9 @@ namespace AlroDor.Core.Services
                 : SnmpWalkExecutionMode.Default;
             // Max-repetitions is clamped to 1..50, so 0 becomes 1 and 200 becomes 50 before any
             // GETBULK request is sent.
-            var bulkMaxRepetitions = Math.Max(1, Math.Min(50, normalized.BulkMaxRepetitions));
+            var bulkMaxRepetitions = Math.Max(
+                SnmpWalkOptions.MinBulkMaxRepetitions,
+                Math.Min(SnmpWalkOptions.MaxBulkMaxRepetitions, normalized.BulkMaxRepetitions));
 
             return new SnmpWalkOptions
             {

@@ -48,8 +48,8 @@ namespace AlroDor.Core.Services
                                 return intValue.ToInt32();
                             if (data is Counter32 countValue)
                                 return (int)countValue.ToUInt32();
-                            if (data is Lextm.SharpSnmpLib.Gauge32)
-                                return (int)((Lextm.SharpSnmpLib.Gauge32)data).ToUInt32();
+                            if (data is Gauge32 gaugeValue)
+                                return (int)gaugeValue.ToUInt32();
                             if (data is Counter64 counter64)
                                 return (int)counter64.ToUInt64();
                         }
