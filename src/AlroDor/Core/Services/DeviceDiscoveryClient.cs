@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 using AlroDor.Core.Models;
 using SYDATRA.Services;
-using PrinterMethod = SYDATRA.ViewModels.PrinterMethodType;
+using SYDATRA.ViewModels;
 
 namespace AlroDor.Core.Services;
 
@@ -48,6 +48,6 @@ public sealed class DeviceDiscoveryClient : IDeviceDiscoveryClient
             ipp.IsAvailable ? ipp.SupportsDuplex : null,
             ipp.IsAvailable ? ipp.SupportsManualFeed : null,
             ipp.IsAvailable ? ipp.SupportsA3 : null,
-            ipp.PrinterMethod == PrinterMethod.Inkjet ? "Inkjet" : ipp.PrinterMethod == PrinterMethod.Laser ? "Laser" : null);
+            ipp.PrinterMethod == PrinterMethodType.Inkjet ? "Inkjet" : ipp.PrinterMethod == PrinterMethodType.Laser ? "Laser" : null);
     }
 }
