@@ -8,9 +8,9 @@ using AlroDor.Core.Models;
 namespace AlroDor.Core.Services
 {
     /// <summary>
-    /// 记录理论真值：
-    /// 1. 所有驱动（数码打印机、扫描仪）都必须正确处理 INF 中的内部变量引用（如 %HPDevCat%）。
-    /// 2. 支持从 Strings 段获取“真名”（Mfg, DeviceDesc, ServiceDesc）。
+    /// Reads the models of a driver INF file through SetupAPI:
+    /// 1. every driver (printer or scanner) resolves the INF's variable references (such as %HPDevCat%);
+    /// 2. the real names (Mfg, DeviceDesc, ServiceDesc) come from the Strings section.
     /// </summary>
     public class NativeInfParser : IDisposable
     {
@@ -36,7 +36,7 @@ namespace AlroDor.Core.Services
         private static extern uint SetupGetFieldCount(ref INFCONTEXT Context);
 
         private IntPtr _hInf = IntPtr.Zero;
-        // 核心：维护 Strings 段字典，用于解析 %Variable%
+        // The Strings section, used to resolve %Variable% references.
         private Dictionary<string, string> _strings = new(StringComparer.OrdinalIgnoreCase);
 
         public NativeInfParser(string infPath)
@@ -65,8 +65,7 @@ namespace AlroDor.Core.Services
         }
 
         /// <summary>
-        /// [Strict] 获取纯净的驱动版号，符合分段逻辑。
-        /// 从 Version.DriverVer 中提取格式为 X.X.X.X 的版号。
+        /// The driver version number alone: the X.X.X.X part of Version.DriverVer.
         /// </summary>
         public string GetDriverVersion()
         {
@@ -92,7 +91,7 @@ namespace AlroDor.Core.Services
         }
 
         /// <summary>
-        /// [Strict] 获取 INF 原始驱动版本描述（完整的 Version.DriverVer 内容）。
+        /// The INF's whole driver version text (all of Version.DriverVer).
         /// </summary>
         public string GetInfDriverVersion()
         {
@@ -120,7 +119,7 @@ namespace AlroDor.Core.Services
             string driverVersion = GetDriverVersion();
             string infDriverVersion = GetInfDriverVersion();
             
-            // 使用严格的分类结论来辅助判定
+            // The INF's class helps decide: an Image class INF holds scanners.
             bool isImageClass = string.Equals(GetClassInfo().ClassName, "Image", StringComparison.OrdinalIgnoreCase);
 
             INFCONTEXT ctx = new INFCONTEXT();
@@ -138,7 +137,7 @@ namespace AlroDor.Core.Services
                     // advances rather than spinning.
                     if (string.IsNullOrEmpty(mfrSectionKey)) continue;
 
-                    // [Norm] 判定该厂商区块是否属于扫描仪
+                    // Whether this manufacturer's section holds scanners.
                     bool sectionIsScanner = isImageClass || mfrSectionKey.Contains("Scanner", StringComparison.OrdinalIgnoreCase) || mfrSectionKey.Contains("WIA", StringComparison.OrdinalIgnoreCase);
 
                     // Only decorations that name a known architecture count; an undecorated or
@@ -399,7 +398,7 @@ namespace AlroDor.Core.Services
                         ValueName = totalFields >= 3 ? GetField(ref ctx, 3) : null,
                         Value = totalFields >= 5 ? GetField(ref ctx, 5) : null
                     };
-                    // [Kernel] 语义角色识别
+                    // The entry's role, told by its value name.
                     if (!string.IsNullOrEmpty(entry.ValueName))
                     {
                         string lowVal = entry.ValueName.ToLower();
