@@ -63,7 +63,7 @@ namespace AlroDor.Core.Services.Calculators
                 }
 
                 // 시스템 계산 엔진 활용 (DataTable.Compute는 간단한 사칙연산 및 함수 지원)
-                var dataTable = new System.Data.DataTable();
+                var dataTable = new DataTable();
                 var result = dataTable.Compute(expression, null);
                 // Convert.ToInt32 rounds a fractional result to the nearest even integer, so 2.5
                 // gives 2.
