@@ -102,7 +102,7 @@ public class PrinterEnrichmentService
         {
             if (cancellationToken.IsCancellationRequested) return;
 
-            // 1. [Conventional] DriverSearchService를 통해 정보 조회
+            // DriverSearchService를 통해 정보 조회
             var dbInfo = await SearchDriverWithCacheAsync(printer.Manufacturer, printer.Model);
             if (dbInfo != null && !dbInfo.Value.DriverLookupFailed)
             {

@@ -17,7 +17,7 @@ namespace SYDATRA.Services
         {
             var dialog = new StyledMessageDialog();
             
-            // **MessageBoxButton을 버튼 텍스트 배열로 변환**
+            // MessageBoxButton을 버튼 텍스트 배열로 변환
             string[] configButtons;
             // Each button set is mapped to localised labels. OK and any unlisted value get a
             // single confirm button.
@@ -43,7 +43,7 @@ namespace SYDATRA.Services
             dialog.Configure(message, title, configButtons, icon, url);
             dialog.ShowDialog();
 
-            // **Tag에서 MessageBoxResult 추출**
+            // Tag에서 MessageBoxResult 추출
             return (MessageBoxResult)(dialog.Tag ?? MessageBoxResult.None);
         }
     }

@@ -279,12 +279,12 @@ namespace SYDATRA.Services
                 {
                     // Driver database capabilities take precedence; a capability left unknown
                     // there becomes false rather than falling back to asking the printer.
-                    var dbCapabilities = await _driverSearchService.SearchDriverAsync(
+                    var driverSearchResult = await _driverSearchService.SearchDriverAsync(
                         printer.Manufacturer,
                         printer.Model);
-                    if (dbCapabilities?.Capabilities != null)
+                    if (driverSearchResult?.Capabilities != null)
                     {
-                        var caps = dbCapabilities.Value.Capabilities;
+                        var caps = driverSearchResult.Value.Capabilities;
                         printer.SupportsColor = caps.SupportsColor ?? false;
                         printer.SupportsDuplex = caps.SupportsDuplex ?? false;
                         printer.SupportsManualFeed = caps.SupportsManualFeed ?? false;
@@ -292,15 +292,15 @@ namespace SYDATRA.Services
                         return;
                     }
 
-                    var caps2 = await _ippService.GetPrinterCapabilitiesAsync(printer.IP);
+                    var ippCaps = await _ippService.GetPrinterCapabilitiesAsync(printer.IP);
                     // The printer is marked queried even when it does not answer, so an
                     // unreachable device is not asked again and keeps its existing support flags.
                     printer.IppQueried = true;
-                    if (caps2.IsAvailable)
+                    if (ippCaps.IsAvailable)
                     {
-                        printer.SupportsColor = caps2.SupportsColor;
-                        printer.SupportsDuplex = caps2.SupportsDuplex;
-                        printer.SupportsManualFeed = caps2.SupportsManualFeed;
+                        printer.SupportsColor = ippCaps.SupportsColor;
+                        printer.SupportsDuplex = ippCaps.SupportsDuplex;
+                        printer.SupportsManualFeed = ippCaps.SupportsManualFeed;
                     }
                 }
                 catch (Exception)
