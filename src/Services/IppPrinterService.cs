@@ -249,6 +249,7 @@ namespace SYDATRA.Services
                         return sLower.Contains("rear") || 
                                sLower.Contains("manual") || 
                                sLower.Contains("bypass") || 
+                               sLower.Contains("by-pass") || 
                                sLower.Contains("mp-tray") || 
                                sLower.Contains("mptray") || 
                                sLower.Contains("multipurpose") ||

@@ -18,7 +18,7 @@ public class DiscoveryTests
         Assert.Equal("HP Color LaserJet Managed MFP E87640", caps.ModelName);
         Assert.True(caps.SupportsColor && caps.SupportsDuplex && caps.SupportsManualFeed && caps.SupportsA3 && caps.SupportsA4 && caps.SupportsHighQuality);
         Assert.Equal(PrinterMethodType.Laser, caps.PrinterMethod);
-        Assert.Equal(new[] { "auto", "tray-1", "manual" }, caps.SupportedTrays);
+        Assert.Equal(new[] { "auto", "tray-1", "by-pass-tray" }, caps.SupportedTrays);
     }
 
     [Fact]
